@@ -199,6 +199,15 @@ namespace TalviVel.Cdp.Service
         }
 
         /// <summary>
+        /// Returns the configuration that the last CreateCdpConfiguationImage replaced, or null when
+        /// there is none.
+        /// </summary>
+        public CdpImageConfiguration GetPreviousImageConfiguration()
+        {
+            return CdpImageConfiguration.Load(ServiceConst.PREVIOUS_CONFIG_FILE_NAME);
+        }
+
+        /// <summary>
         /// Reports CDP as stopped first, then prepares the image sets, persists the configuration
         /// and restarts the timers. If a step throws, the later steps do not run and Failed is
         /// returned.
@@ -218,6 +227,12 @@ namespace TalviVel.Cdp.Service
 
                 // Runs before Save, so a configuration whose preparation fails is never written.
                 BackupImageSets.Instance.Prepare();
+
+                // The configuration being replaced is kept as the previous one.
+                if (File.Exists(ServiceConst.CONFIG_FILE_NAME))
+                {
+                    File.Copy(ServiceConst.CONFIG_FILE_NAME, ServiceConst.PREVIOUS_CONFIG_FILE_NAME, true);
+                }
 
                 configuration.Save();
 

@@ -28,7 +28,8 @@ namespace TalviVel.Cdp.Service
         /// </summary>
         Information = 0,
         Warning = 1,
-        Error = 2
+        Error = 2,
+        SuccessfulCompletion = 3
     }
 
     /// <summary>
@@ -274,37 +275,37 @@ namespace TalviVel.Cdp.Service
         /// We may need to rebaseline soon, and it's best to call IsTimeToRebaseline
         /// to see if we're past the suggested timeframe.
         /// </summary>
-        CurrentSetIsReduced,
+        CurrentSetIsReduced = ImageSetCondition.SetIsReduced,
 
         /// <summary>
         /// The current backup set is unavailable for normal backups. This is
         /// due to user action, and shouldn't happen normally.
         /// </summary>
-        CurrentSetIsUnavailable,
+        CurrentSetIsUnavailable = ImageSetCondition.SetIsUnavailable,
 
         /// <summary>
         /// The current backup set is restore-only: backups can not be added to this
         /// set (for example because of a hardware failure).
         /// </summary>
-        CurrentSetIsRestoreOnly,
+        CurrentSetIsRestoreOnly = ImageSetCondition.SetIsRestoreOnly,
 
         /// <summary>
         /// The current backup set is totally unusable: backups can not be added,
         /// and restores may not be possible.
         /// </summary>
-        CurrentSetIsUnusable,
+        CurrentSetIsUnusable = ImageSetCondition.SetIsUnusable,
 
         /// <summary>
         /// The current backup set could not be found, but we were able to
         /// locate the target application by its FQ name.
         /// </summary>
-        CurrentSetIsNotFound,
+        CurrentSetIsNotFound = ImageSetCondition.SetIsNotFound,
 
         /// <summary>
         /// The current backup set could not be found, and we could not locate the
         /// target application by its FQ name either.
         /// </summary>
-        CurrentSetAndAppNotFound,
+        CurrentSetAndAppNotFound = ImageSetCondition.SetAndAppAreNotFound,
 
         /// <summary>
         /// There is not enough space in the smallest pool mounted for the configured disks.
@@ -318,7 +319,40 @@ namespace TalviVel.Cdp.Service
         /// if you want to destroy the mount and revert the disk(s) back to their normal
         /// state, please ..."
         /// </summary>
-        IncrementMounted
+        IncrementMounted,
+
+        /// <summary>
+        /// The image set holds no backup yet.
+        /// </summary>
+        NotBackedup,
+
+        // The members below carry the image manager's ImageSetEvent codes, which
+        // ServiceCoordinator2.IsInValidState compares with ImageSet.Event.
+
+        /// <summary>
+        /// One or more protected volumes are no longer available.
+        /// </summary>
+        DestinationDriveNotAvailable = ImageSetEvent.EventLostVolume,
+
+        /// <summary>
+        /// The backup location is no longer available.
+        /// </summary>
+        BackupDriveNotAvailable = ImageSetEvent.EventDBDismounted,
+
+        /// <summary>
+        /// A missed mount was detected.
+        /// </summary>
+        MissedMount = ImageSetEvent.EventMissedMount,
+
+        /// <summary>
+        /// A missed restore was detected.
+        /// </summary>
+        MissedRestore = ImageSetEvent.EventMissedRestore,
+
+        /// <summary>
+        /// The image directory UID is missing.
+        /// </summary>
+        ImageDirectoryMissing = ImageSetEvent.EventImageUIDMissing
     }
 
     /// <summary>

@@ -50,7 +50,8 @@ namespace TalviVel.Cdp.Service
         Stopped = 1,
         Pending = 2,
         Running = 3,
-        Suspended = 4
+        Suspended = 4,
+        NotConfigured = 5
     }
 
     /// <summary>

@@ -1,7 +1,5 @@
 using System;
 
-using Logger;
-
 namespace TalviVel.Cdp.Service
 {
 	/// <summary>

@@ -1,5 +1,4 @@
 using System;
-using Logger;
 
 
 namespace TalviVel.Cdp.Service

@@ -594,9 +594,9 @@ namespace TalviVel.Cdp.Service
                     {
                         // Each record is copied out of the unmanaged block at offset i times the
                         // record size before the block is freed.
-                        item = (SbsImageSvc_op)Marshal.PtrToStructure(new IntPtr(mem.ToInt32() + (sizeOfOp_Status * i)), typeof(SbsImageSvc_op));
+                        item = (SbsImageSvc_op)Marshal.PtrToStructure(new IntPtr(mem.ToInt64() + (sizeOfOp_Status * i)), typeof(SbsImageSvc_op));
                         opsStatus.Add(item);
-                        Logger.LoggerHelper.LogMessage(string.Format("Cancel: {0}, CompletedBytes: {1}, Device Path: {2}, Finished: {3}, Opid: {4}"
+                        LoggerHelper.LogMessage(string.Format("Cancel: {0}, CompletedBytes: {1}, Device Path: {2}, Finished: {3}, Opid: {4}"
                             + ", OpType: {5}, Percent Done: {6}, Result: {7}, Total Bytes: {8}, Stage: {9}, Priority: {10}",
                              item.cancel, item.completedBytes, item.devicePath, item.finished, item.opId, item.opType, item.percentDone,
                              item.result, item.totalBytes, item.stage, item.priority));
@@ -940,6 +940,56 @@ namespace TalviVel.Cdp.Service
             return result; // result is a valid SBS error check sbsimagesvc_err.h
         }
 
+        public uint CreateIncrementalImage(string applicationName, string imageSet, DateTime startTime, string callbackFunc)
+        {
+            IntPtr applicationHandle = IntPtr.Zero;
+            uint result = uint.MaxValue;
+            try
+            {
+                result = NativeMethods.SbsImageOpenManager(applicationName, ref applicationHandle);
+                if (OperationSuccesfull(result))
+                {
+                    SYSTEMTIME start = new SYSTEMTIME();
+                    start.FromDateTime(startTime);
+                    result = NativeMethods.SbsImageCreate(applicationHandle, imageSet, start, IntPtr.Zero);
+                }
+            }
+            catch
+            {
+                result = uint.MaxValue;
+            }
+            finally
+            {
+                NativeMethods.SbsImageCloseManager(applicationHandle);
+            }
+
+            return result; // result is a valid SBS error check sbsimagesvc_err.h
+        }
+
+        public uint ImageContains(string applicationName, string imageSet, int imageNumber, string fileName, IntPtr returnStatus)
+        {
+            IntPtr applicationHandle = IntPtr.Zero;
+            uint result = uint.MaxValue;
+            try
+            {
+                result = NativeMethods.SbsImageOpenManager(applicationName, ref applicationHandle);
+                if (OperationSuccesfull(result))
+                {
+                    result = NativeMethods.SbsImageContains(applicationHandle, imageSet, imageNumber, fileName, returnStatus);
+                }
+            }
+            catch
+            {
+                result = uint.MaxValue;
+            }
+            finally
+            {
+                NativeMethods.SbsImageCloseManager(applicationHandle);
+            }
+
+            return result; // result is a valid SBS error check sbsimagesvc_err.h
+        }
+
         public ApiOperationResult GenerateIncremental(string applicationName, string imageSet)
         {
             IntPtr appHandle = IntPtr.Zero;
@@ -1021,7 +1071,7 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception ex)
             {
-                Logger.LoggerHelper.LogException("CdpClientService", ex);
+                LoggerHelper.LogException("CdpClientService", ex);
                 result = uint.MaxValue;
             }
             finally
@@ -1165,7 +1215,7 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception ex)
             {
-                Logger.LoggerHelper.LogException("CdpClientService", ex);
+                LoggerHelper.LogException("CdpClientService", ex);
                 resultValue.StatusValue = STATUS_UNSUCCESSFUL;
                 resultValue.StatusMessage = ex.Message;
             }
@@ -1180,7 +1230,7 @@ namespace TalviVel.Cdp.Service
 
         private void LogMessage(string message)
         {
-            Logger.LoggerHelper.LogMessage(message, EVENT_SOURCE);
+            LoggerHelper.LogMessage(message, EVENT_SOURCE);
         }
 
         private bool IsApplicationRegistered(string applicationName)

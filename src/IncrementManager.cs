@@ -2,7 +2,6 @@ using System;
 using System.ServiceProcess;
 
 using LoggerSpace;
-using SbsApiWrapper;
 using TalviVel.Cdp.Service;
 
 namespace TalviVel.Cdp.Service
@@ -66,9 +65,9 @@ namespace TalviVel.Cdp.Service
                 }
 
 
-                TalviVel.Cdp.Service.BackupImageSets.OperationResult result = BackupImageSets.Instance.GenerateIncrement();
+                TalviVel.Cdp.Service.OperationResult result = BackupImageSets.Instance.GenerateIncrement();
 
-                if (result == TalviVel.Cdp.Service.BackupImageSets.OperationResult.Canceled)
+                if (result == TalviVel.Cdp.Service.OperationResult.Canceled)
                 {
                     if (operation == TalviVel.Cdp.Service.OperationType.Baseline)
                         Helpers.ReportCdpCondition(CdpCondition.BaselineCanceled, string.Empty);

@@ -24,7 +24,8 @@ namespace TalviVel.Cdp.Service
         WIPFailure      = 6,
         UnsupportedOFMVersion = 7,
         MissedMountDetected   = 8,
-        NotEnoughSpaceInPool = 9
+        NotEnoughSpaceInPool = 9,
+        Completed       = Success
     }
     #endregion
 
@@ -57,6 +58,15 @@ namespace TalviVel.Cdp.Service
     {
         public const Int32 SbsImageSvc_Restore = 0;
         public const Int32 SbsImageSvc_CreateImage = 1;
+    }
+
+    /// <summary>
+    /// Values for the stage field of SbsImageSvc_op; 0 is an operation at work.
+    /// </summary>
+    public enum OperationStatusStage
+    {
+        OFMWait = 1,
+        WIPWait = 2
     }
 
     /// <summary>

@@ -22,6 +22,7 @@ namespace TalviVel.Cdp.Service
 		/// Each path is worked out once, when the class is first used.
 		/// </summary>
 		internal static readonly string CONFIG_FILE_NAME = System.IO.Path.Combine( System.Environment.GetFolderPath( System.Environment.SpecialFolder.CommonApplicationData ), @"TalviVel\CDP\CdpImageConfigurations.xml" );
+		internal static readonly string PREVIOUS_CONFIG_FILE_NAME = System.IO.Path.Combine( System.Environment.GetFolderPath( System.Environment.SpecialFolder.CommonApplicationData ), @"TalviVel\CDP\CdpImageConfigurations.Previous.xml" );
 		internal static readonly string STATUS_FILE_NAME = System.IO.Path.Combine( System.Environment.GetFolderPath( System.Environment.SpecialFolder.CommonApplicationData ), @"TalviVel\CDP\CdpServiceStatus.xml" );
 		internal static readonly string PERFORMANCE_FILE_NAME = System.IO.Path.Combine( System.Environment.GetFolderPath( System.Environment.SpecialFolder.CommonApplicationData ), @"TalviVel\CDP\PerformanceConfiguration.xml" );
 		internal static readonly string NOTIFICATION_FILE_NAME = System.IO.Path.Combine( System.Environment.GetFolderPath( System.Environment.SpecialFolder.CommonApplicationData ), @"TalviVel\CDP\NotificationConfiguration.xml" );
