@@ -275,6 +275,13 @@ bool AppOf(void* handle, std::string& app)
     return true;
 }
 
+// The named set of the handle's application; null for an unknown handle or set.
+ImageSet* SetOf(void* handle, const char16_t* name)
+{
+    std::string app;
+    return AppOf(handle, app) ? FindSet(app, name) : nullptr;
+}
+
 double OperationSeconds()
 {
     const char* value = getenv("IMAGEMANAGER_OP_SECONDS");
@@ -315,6 +322,15 @@ uint32_t RunOperation(std::unique_lock<std::mutex>& lock, const std::string& key
     uint32_t result = canceled ? OPERATION_CANCELED : SUCCESS;
     g_ops.erase(find());
     return result;
+}
+
+OpRecord* FindOp(const char16_t* appName, const char16_t* imageSetName, int32_t opId)
+{
+    std::string key = ToUtf8(appName) + "\n" + ToUtf8(imageSetName);
+    for (auto& op : g_ops)
+        if (op.first == key && op.second.opId == (uint32_t)opId)
+            return &op.second;
+    return nullptr;
 }
 
 uint64_t FileSystemSize(const std::string& path, bool freeSpace, bool& ok)
@@ -436,8 +452,7 @@ API uint32_t SbsImageRestore(void* appHandle, const char16_t* imageSetName, int3
 API uint32_t SbsImageDisableSet(void* appHandle, const char16_t* imageSetName)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    ImageSet* set = AppOf(appHandle, app) ? FindSet(app, imageSetName) : nullptr;
+    ImageSet* set = SetOf(appHandle, imageSetName);
     if (set == nullptr)
         return DOES_NOT_EXIST;
     set->disabled = true;
@@ -448,8 +463,7 @@ API uint32_t SbsImageDisableSet(void* appHandle, const char16_t* imageSetName)
 API uint32_t SbsImageIsDisabled(void* appHandle, const char16_t* imageSetName, uint32_t* isDisabled)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    ImageSet* set = AppOf(appHandle, app) ? FindSet(app, imageSetName) : nullptr;
+    ImageSet* set = SetOf(appHandle, imageSetName);
     if (set == nullptr)
         return DOES_NOT_EXIST;
     *isDisabled = set->disabled ? 1 : 0;
@@ -459,8 +473,7 @@ API uint32_t SbsImageIsDisabled(void* appHandle, const char16_t* imageSetName, u
 API uint32_t SbsImageIsSetExisted(void* appHandle, const char16_t* imageSetName, uint32_t* isExisted)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    ImageSet* set = AppOf(appHandle, app) ? FindSet(app, imageSetName) : nullptr;
+    ImageSet* set = SetOf(appHandle, imageSetName);
     *isExisted = set != nullptr ? 1 : 0;
     return set != nullptr ? SUCCESS : DOES_NOT_EXIST;
 }
@@ -468,8 +481,7 @@ API uint32_t SbsImageIsSetExisted(void* appHandle, const char16_t* imageSetName,
 API uint32_t SbsImageDeleteImageSet(void* appHandle, const char16_t* imageSetName)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    ImageSet* set = AppOf(appHandle, app) ? FindSet(app, imageSetName) : nullptr;
+    ImageSet* set = SetOf(appHandle, imageSetName);
     if (set == nullptr)
         return DOES_NOT_EXIST;
     for (const std::string& pool : set->poolPaths)
@@ -553,8 +565,7 @@ API uint32_t SbsImageEndIteration(void* appHandle, void** token)
 API uint32_t SbsImageGetEnabledDrives(void* appHandle, const char16_t* imageSetName, int32_t* driveLettersSize, char16_t* driveLetters)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    ImageSet* set = AppOf(appHandle, app) ? FindSet(app, imageSetName) : nullptr;
+    ImageSet* set = SetOf(appHandle, imageSetName);
     if (set == nullptr)
         return DOES_NOT_EXIST;
     return CopyOut(Join(set->drives, ' '), driveLetters, driveLettersSize);
@@ -565,8 +576,7 @@ API uint32_t SbsImageGetDriveInfo(void* appHandle, const char16_t* imageSetName,
                                   SystemTime* time, SystemTime* endtime)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    ImageSet* set = AppOf(appHandle, app) ? FindSet(app, imageSetName) : nullptr;
+    ImageSet* set = SetOf(appHandle, imageSetName);
     Image* image = FindImage(set, imageNumber);
     if (image == nullptr)
         return DOES_NOT_EXIST;
@@ -580,8 +590,7 @@ API uint32_t SbsImageGetDriveInfo(void* appHandle, const char16_t* imageSetName,
 API uint32_t SbsImageGetSizeOfDeviceInSet(void* appHandle, const char16_t* imageSetName, const char16_t* devPath, uint64_t* devSize)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    ImageSet* set = AppOf(appHandle, app) ? FindSet(app, imageSetName) : nullptr;
+    ImageSet* set = SetOf(appHandle, imageSetName);
     if (set == nullptr)
         return DOES_NOT_EXIST;
     bool ok;
@@ -592,8 +601,7 @@ API uint32_t SbsImageGetSizeOfDeviceInSet(void* appHandle, const char16_t* image
 API uint32_t SbsImageGetPoolFreeSpace(void* appHandle, const char16_t* imageSetName, const char16_t* devPath, uint64_t* poolFreeSpaceBytes)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    ImageSet* set = AppOf(appHandle, app) ? FindSet(app, imageSetName) : nullptr;
+    ImageSet* set = SetOf(appHandle, imageSetName);
     if (set == nullptr)
         return DOES_NOT_EXIST;
     auto drive = std::find(set->drives.begin(), set->drives.end(), ToUtf8(devPath));
@@ -615,8 +623,7 @@ API uint32_t SbsImageGetDriveSize(const char16_t* driveStr, uint64_t* driveSize)
 API uint32_t SbsImageCheckSetCondition(void* appHandle, const char16_t* imageSetName, uint32_t* condition, uint32_t* cause)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    ImageSet* set = AppOf(appHandle, app) ? FindSet(app, imageSetName) : nullptr;
+    ImageSet* set = SetOf(appHandle, imageSetName);
     if (set == nullptr)
         return DOES_NOT_EXIST;
     *condition = SET_IS_OK, *cause = EVENT_NORMAL;
@@ -632,8 +639,7 @@ API uint32_t SbsImageCheckSetCondition(void* appHandle, const char16_t* imageSet
 API uint32_t SbsImageMountObject(void* appHandle, const char16_t* imageSetName, int32_t imageNumber, const char16_t* source, const char16_t* target)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    Image* image = AppOf(appHandle, app) ? FindImage(FindSet(app, imageSetName), imageNumber) : nullptr;
+    Image* image = FindImage(SetOf(appHandle, imageSetName), imageNumber);
     if (image == nullptr)
         return DOES_NOT_EXIST;
     image->mount = ToUtf8(target);
@@ -644,8 +650,7 @@ API uint32_t SbsImageMountObject(void* appHandle, const char16_t* imageSetName, 
 API uint32_t SbsImageUnmount(void* appHandle, const char16_t* imageSetName, int32_t imageNumber)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string app;
-    Image* image = AppOf(appHandle, app) ? FindImage(FindSet(app, imageSetName), imageNumber) : nullptr;
+    Image* image = FindImage(SetOf(appHandle, imageSetName), imageNumber);
     if (image == nullptr)
         return DOES_NOT_EXIST;
     if (image->mount.empty())
@@ -676,29 +681,19 @@ API uint32_t SbsImageGetOps(const char16_t* appName, const char16_t* imageSetNam
 API uint32_t SbsImageCancelOp(const char16_t* appName, const char16_t* imageSetName, int32_t opId)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string key = ToUtf8(appName) + "\n" + ToUtf8(imageSetName);
-    for (auto& op : g_ops)
-    {
-        if (op.first == key && op.second.opId == (uint32_t)opId)
-        {
-            op.second.cancel = 1;
-            return SUCCESS;
-        }
-    }
-    return DOES_NOT_EXIST;
+    OpRecord* op = FindOp(appName, imageSetName, opId);
+    if (op == nullptr)
+        return DOES_NOT_EXIST;
+    op->cancel = 1;
+    return SUCCESS;
 }
 
 API uint32_t SbsImagePrioritizeOp(const char16_t* appName, const char16_t* imageSetName, int32_t opId, uint32_t priority)
 {
     std::lock_guard<std::mutex> guard(g_lock);
-    std::string key = ToUtf8(appName) + "\n" + ToUtf8(imageSetName);
-    for (auto& op : g_ops)
-    {
-        if (op.first == key && op.second.opId == (uint32_t)opId)
-        {
-            op.second.priority = priority;
-            return SUCCESS;
-        }
-    }
-    return DOES_NOT_EXIST;
+    OpRecord* op = FindOp(appName, imageSetName, opId);
+    if (op == nullptr)
+        return DOES_NOT_EXIST;
+    op->priority = priority;
+    return SUCCESS;
 }
