@@ -1228,15 +1228,15 @@ namespace TalviVel.Cdp.Service
 				}
 
 				bool skipEmail = false;
-				// skipEmail is true only on the first reduced-set report after the condition last
-				// cleared at 1103. Later repeats pass false.
-				if (!notifiedSetIsReduced && condition == (int)(CdpCondition.CurrentSetIsReduced))
+				// A reduced set is notified on its first report after the condition last cleared;
+				// later repeats skip the e-mail and the event log.
+				if (condition == (int)(CdpCondition.CurrentSetIsReduced))
 				{
+					skipEmail = notifiedSetIsReduced;
 					notifiedSetIsReduced = true;
-					skipEmail = true;
 				}
 				
-				Helpers.ReportCdpCondition(statusOverrideIf, statusOverrideWithMessage, skipEmail);
+				Helpers.ReportCdpCondition(statusOverrideIf, statusOverrideWithMessage, !skipEmail);
 			}
 
 			return isValid;
