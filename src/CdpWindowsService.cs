@@ -1,6 +1,7 @@
 using System;
 using System.ServiceModel;
 using System.ServiceProcess;
+using System.Threading;
 
 namespace TalviVel.Cdp.Service
 {
@@ -10,6 +11,8 @@ namespace TalviVel.Cdp.Service
     /// </summary>
     public class CdpWindowsService : ServiceBase
     {
+        private const int MIN_POOL_THREADS = 16;
+
         private ServiceHost m_serviceHost;
 
         public CdpWindowsService()
@@ -19,6 +22,10 @@ namespace TalviVel.Cdp.Service
 
         public static void Main()
         {
+            // The increment and rebaseline timers block pool threads while they wait for the
+            // background worker, which needs a pool thread of its own; Mono's pool starts with one
+            // thread a core and may not add more while the WCF connections hold the others.
+            ThreadPool.SetMinThreads(MIN_POOL_THREADS, MIN_POOL_THREADS);
             ServiceBase.Run(new CdpWindowsService());
         }
 
