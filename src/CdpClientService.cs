@@ -608,6 +608,9 @@ namespace TalviVel.Cdp.Service
                     throw new InvalidOperationException("The Service Coordinator is not initialized");
                 }
 
+                // StopIncrementGeneration disposes the timers, so a start sets them again.
+                this.m_serviceCoordinator.InitializeTimers();
+
                 // A delayed start only marks CDP as pending. An immediate start runs a rebaseline
                 // in the background.
                 if (true == delayedStart)

@@ -11,13 +11,19 @@ namespace CdpClientService.Tests
     public class RunTests
     {
         [Fact]
-        public void DelayedStartIsPending()
+        public void DelayedStartIsPendingUntilTheNextBaseline()
         {
             using (RunningService service = RunningService.Start())
             {
-                service.Client.CreateCdpConfiguationImage(service.Configuration());
+                CdpImageConfiguration config = service.Configuration();
+                DateTime soon = DateTime.Now.AddSeconds(4);
+                config.RebaselineTimes.Add(new CdpRebaseline(soon.DayOfWeek, soon));
+                service.Client.CreateCdpConfiguationImage(config);
+
                 Assert.Equal(OperationResult.Success, service.Client.StartIncrementGeneration(true));
                 Assert.Equal(CdpServiceState.Pending, service.Client.GetStatus().CdpServiceState);
+                RunningService.WaitFor(() => service.Client.GetStatus().CdpServiceState == CdpServiceState.Running);
+                Assert.Equal(0, service.Client.GetLastIncrement().ImageNumber);
             }
         }
 
@@ -31,6 +37,22 @@ namespace CdpClientService.Tests
                 Assert.True(service.Client.StopIncrementGeneration());
                 RunningService.WaitFor(() => service.Client.GetStatus().CdpServiceState == CdpServiceState.Stopped);
                 Assert.True(service.Client.GetLastIncrement().Disabled);
+            }
+        }
+
+        [Fact]
+        public void ScheduledIncrementsResumeAfterStopAndStart()
+        {
+            using (RunningService service = RunningService.Start())
+            {
+                service.Configure(service.Configuration(2));
+                string first = service.Client.GetLastIncrement().ImageSetName;
+                service.Client.StopIncrementGeneration();
+                RunningService.WaitFor(() => service.Client.GetStatus().CdpServiceState == CdpServiceState.Stopped);
+
+                Assert.Equal(OperationResult.InProgress, service.Client.StartIncrementGeneration(false));
+                string set = service.WaitForNewSet(first).ImageSetName;
+                RunningService.WaitFor(() => service.Client.ListIncrements().Count(i => i.ImageSetName == set) >= 3);
             }
         }
 
