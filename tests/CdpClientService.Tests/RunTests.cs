@@ -119,6 +119,18 @@ namespace CdpClientService.Tests
         }
 
         [Fact]
+        public void IncrementLongerThanTheIntervalIsReported()
+        {
+            using (RunningService service = RunningService.Start())
+            {
+                service.Configure(service.Configuration(1));
+                service.Restart(new Dictionary<string, string> { { "IMAGEMANAGER_OP_SECONDS", "1.5" } });
+
+                RunningService.WaitFor(() => service.Client.GetStatus().StatusMessage == "Increment ran too long");
+            }
+        }
+
+        [Fact]
         public void RebaselineStartsANewSetAndKeepsTheOldOne()
         {
             using (RunningService service = RunningService.Start())
