@@ -72,14 +72,15 @@ struct ImageSet
 
 struct Entry { std::string set; int number; };
 
+struct Iteration { std::vector<Entry> entries; size_t position; };
+
 std::mutex g_lock;
 bool g_loaded = false;
 std::vector<std::string> g_apps;
 std::vector<ImageSet> g_sets;
 std::map<uintptr_t, std::string> g_handles;
 uintptr_t g_lastHandle = 0;
-std::map<uintptr_t, std::vector<Entry>> g_iterations;
-std::map<uintptr_t, size_t> g_positions;
+std::map<uintptr_t, Iteration> g_iterations;
 uintptr_t g_lastIterator = 0;
 std::vector<std::pair<std::string, OpRecord>> g_ops; // (app + '\n' + set, operation)
 uint32_t g_lastOpId = 0;
@@ -528,8 +529,7 @@ API uint32_t SbsImageBeginIteration(void* appHandle, int32_t direction, int32_t*
     if (result != SUCCESS)
         return result;
     *imageNumber = entries[0].number;
-    g_iterations[++g_lastIterator] = entries;
-    g_positions[g_lastIterator] = 0;
+    g_iterations[++g_lastIterator] = Iteration{entries, 0};
     *token = (void*)g_lastIterator;
     return SUCCESS;
 }
@@ -541,14 +541,14 @@ API uint32_t SbsImageNextIteration(void* appHandle, int32_t direction, void** to
     auto found = g_iterations.find((uintptr_t)*token);
     if (found == g_iterations.end())
         return INVALID_PARAMETER;
-    size_t& position = g_positions[found->first];
-    if (position + 1 >= found->second.size())
+    Iteration& iteration = found->second;
+    if (iteration.position + 1 >= iteration.entries.size())
         return DOES_NOT_EXIST;
-    const Entry& entry = found->second[position + 1];
+    const Entry& entry = iteration.entries[iteration.position + 1];
     uint32_t result = CopyOut(entry.set, nextImageSetName, nextImageSetNameSize);
     if (result != SUCCESS)
         return result;
-    position++;
+    iteration.position++;
     *nextImageNumber = entry.number;
     return SUCCESS;
 }
@@ -557,7 +557,6 @@ API uint32_t SbsImageEndIteration(void* appHandle, void** token)
 {
     std::lock_guard<std::mutex> guard(g_lock);
     g_iterations.erase((uintptr_t)*token);
-    g_positions.erase((uintptr_t)*token);
     *token = nullptr;
     return SUCCESS;
 }
