@@ -455,7 +455,7 @@ namespace TalviVel.Cdp.Service
 
             if (imageSet == null)
             {
-                LoggerHelper.LogException(new ArgumentException("imageSetName", "Unknown ImageSet Name"));
+                LoggerHelper.LogException(new ArgumentException("Unknown ImageSet Name", "imageSetName"));
             }
 
             return imageSet;
@@ -466,7 +466,7 @@ namespace TalviVel.Cdp.Service
 
         /// <summary>
         /// Groups iterations by image set name; an enabled set becomes current, and if several are
-        /// enabled the last one enumerated wins.
+        /// enabled the last one enumerated wins and the others are kept as older sets.
         /// </summary>
         private void LoadImageSets()
         {
@@ -500,6 +500,8 @@ namespace TalviVel.Cdp.Service
             {
                 if (pair.Value.Enabled)
                 {
+                    if (_currImageSet != null)
+                        _prevImageSetList.Add(_currImageSet);
                     _currImageSet = pair.Value;
                 }
                 else

@@ -108,10 +108,11 @@ namespace TalviVel.Cdp.Service
         ApiOperationResult GetEnabledDrives(string applicationName, string imageSet, out string driveLetters);
 
         /// <summary>
-        /// The native call returns its results through size, buffer and time parameters.
+        /// The native call returns its results through size, buffer and time parameters; the drive
+        /// names, mount paths and the image's creation time reach the caller as out parameters.
         /// </summary>
         ApiOperationResult GetDriveInfo(string applicationName, string imageSet, long imageNumber, string driveName,
-            string driveNames, string mountPaths, DateTime time);
+            out string driveNames, out string mountPaths, out DateTime time);
 
         /// <summary>
         /// The size is returned in bytes through a ref parameter. The native value is unsigned, so

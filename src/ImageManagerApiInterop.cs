@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 using System.Linq;
+using System.Text;
 
 namespace TalviVel.Cdp.Service
 {
@@ -258,16 +259,15 @@ namespace TalviVel.Cdp.Service
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
                 if (OperationSuccesfull(result))
                 {
-                    // The 100-space string and its length are passed as a fixed-size character
-                    // buffer together with its capacity. The text returned here is not trimmed, so
-                    // callers may see trailing spaces or NUL characters.
-                    string driveCharList = new String(' ', 100);
-                    int driveCharListSize = driveCharList.Length;
+                    // A 100-character buffer is passed together with its capacity; the text returned
+                    // is what the native call wrote, up to its NUL.
+                    StringBuilder driveCharList = new StringBuilder(100);
+                    int driveCharListSize = driveCharList.Capacity;
 
                     result = NativeMethods.SbsImageGetEnabledDrives(appHandle, imageSet, ref driveCharListSize, driveCharList);
                     if (OperationSuccesfull(result))
                     {
-                        driveLetters = driveCharList;
+                        driveLetters = driveCharList.ToString();
                     }
                 }
                 resultValue.StatusValue = result;
@@ -286,17 +286,34 @@ namespace TalviVel.Cdp.Service
         }
 
         public ApiOperationResult GetDriveInfo(string applicationName, string imageSet, Int64 imageNumber,
-                                               string driveName, string driveNames, string mountPaths, DateTime time)
+                                               string driveName, out string driveNames, out string mountPaths, out DateTime time)
         {
             IntPtr appHandle = IntPtr.Zero;
             uint result = 0;
             ApiOperationResult resultValue = new ApiOperationResult(STATUS_UNSUCCESSFUL, DEFAULT_ERROR);
+            driveNames = string.Empty;
+            mountPaths = string.Empty;
+            time = DateTime.MinValue;
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
                 if (OperationSuccesfull(result))
                 {
-                    OperationSuccesfull(result);
+                    StringBuilder driveNameList = new StringBuilder(100);
+                    int driveNameListSize = driveNameList.Capacity;
+                    StringBuilder mountPathList = new StringBuilder(100);
+                    int mountPathListSize = mountPathList.Capacity;
+                    SYSTEMTIME startTime = new SYSTEMTIME();
+                    SYSTEMTIME endTime = new SYSTEMTIME();
+
+                    result = NativeMethods.SbsImageGetDriveInfo(appHandle, imageSet, (Int32)imageNumber, driveName, ref driveNameListSize, driveNameList,
+                                                                ref mountPathListSize, mountPathList, ref startTime, ref endTime);
+                    if (OperationSuccesfull(result))
+                    {
+                        driveNames = driveNameList.ToString();
+                        mountPaths = mountPathList.ToString();
+                        time = startTime.IsEmpty() ? DateTime.MinValue : SYSTEMTIME.ToDateTime(startTime);
+                    }
                 }
                 resultValue.StatusValue = result;
                 resultValue.StatusMessage = GetStatusMessage(result);
@@ -454,8 +471,8 @@ namespace TalviVel.Cdp.Service
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
                 if (OperationSuccesfull(result))
                 {
-                    string imageSetName = new String(' ', 100);
-                    int imageSetNameSize = imageSetName.Length;
+                    StringBuilder imageSetName = new StringBuilder(100);
+                    int imageSetNameSize = imageSetName.Capacity;
                     Int32 imageNumber = Int32.MinValue;
                     IntPtr iteratorHandle = IntPtr.Zero;
                     // Passing true walks the iterations in the order where the first one is the
@@ -465,7 +482,7 @@ namespace TalviVel.Cdp.Service
 
                     if (OperationSuccesfull(result))
                     {
-                        info = BuildIncrementInfo(appHandle, imageSetName, imageNumber);
+                        info = BuildIncrementInfo(appHandle, imageSetName.ToString(), imageNumber);
                         // If the newest image is disabled, later iterations are walked until an
                         // enabled one is found or the iterator reports a non-success status.
                         if (info.Disabled)
@@ -483,7 +500,7 @@ namespace TalviVel.Cdp.Service
                             // sequence therefore counts as normal termination.
                             while (info.Disabled && OperationSuccesfull(result))
                             {
-                                info = BuildIncrementInfo(appHandle, imageSetName, imageNumber);
+                                info = BuildIncrementInfo(appHandle, imageSetName.ToString(), imageNumber);
 
                                 result = NativeMethods.SbsImageNextIteration(appHandle, true, ref iteratorHandle, ref imageSetNameSize,
                                                                              imageSetName, ref imageNumber);
@@ -528,8 +545,8 @@ namespace TalviVel.Cdp.Service
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
                 if (OperationSuccesfull(result))
                 {
-                    string imageSetName = new String(' ', 100);
-                    int imageSetNameSize = imageSetName.Length;
+                    StringBuilder imageSetName = new StringBuilder(100);
+                    int imageSetNameSize = imageSetName.Capacity;
                     Int32 imageNumber = Int32.MinValue;
                     IntPtr iteratorHandle = IntPtr.Zero;
                     result = NativeMethods.SbsImageBeginIteration(appHandle, false, ref imageSetNameSize, imageSetName, ref imageNumber,
@@ -539,14 +556,14 @@ namespace TalviVel.Cdp.Service
                     // that failure, because EndIteration is never called.
                     if (OperationSuccesfull(result))
                     {
-                        list.Add(BuildIncrementInfo(appHandle, imageSetName, imageNumber));
+                        list.Add(BuildIncrementInfo(appHandle, imageSetName.ToString(), imageNumber));
 
                         result = NativeMethods.SbsImageNextIteration(appHandle, false, ref iteratorHandle, ref imageSetNameSize, imageSetName, ref imageNumber);
                         // Iteration ends at the first non-success status, which is expected at the
                         // end of the sequence. That status is then overwritten by EndIteration's.
                         while (OperationSuccesfull(result))
                         {
-                            list.Add(BuildIncrementInfo(appHandle, imageSetName, imageNumber));
+                            list.Add(BuildIncrementInfo(appHandle, imageSetName.ToString(), imageNumber));
                             result = NativeMethods.SbsImageNextIteration(appHandle, false, ref iteratorHandle, ref imageSetNameSize, imageSetName, ref imageNumber);
                         }
                         // The iterator is only ended when it was begun successfully.
@@ -572,6 +589,7 @@ namespace TalviVel.Cdp.Service
         {
             ApiOperationResult resultValue = new ApiOperationResult(STATUS_UNSUCCESSFUL, DEFAULT_ERROR);
             opsStatus = new List<SbsImageSvc_op>();
+            IntPtr mem = IntPtr.Zero;
             try
             {
                 var opStatusSize = Int32.MinValue;
@@ -580,7 +598,7 @@ namespace TalviVel.Cdp.Service
                 // Buffer large enough for 10 operations
                 int count = 10;
                 opStatusSize = Marshal.SizeOf(item) * count;
-                IntPtr mem = System.Runtime.InteropServices.Marshal.AllocHGlobal(opStatusSize);
+                mem = System.Runtime.InteropServices.Marshal.AllocHGlobal(opStatusSize);
 
                 result = NativeMethods.SbsImageGetOps(applicationName, imageSetName, mem, ref opStatusSize);
                 // Records are read whenever bytes were returned, whatever the status. The entry
@@ -603,9 +621,6 @@ namespace TalviVel.Cdp.Service
                     }
 
                 }
-                // The unmanaged block is released only after every record has been copied into
-                // managed structures.
-                Marshal.FreeHGlobal(mem);
                 resultValue.StatusValue = result;
                 resultValue.StatusMessage = GetStatusMessage(result);
             }
@@ -613,6 +628,12 @@ namespace TalviVel.Cdp.Service
             {
                 resultValue.StatusValue = STATUS_UNSUCCESSFUL;
                 resultValue.StatusMessage = ex.Message;
+            }
+            finally
+            {
+                // The unmanaged block is released only after every record has been copied into
+                // managed structures, also when the native call or a read throws.
+                Marshal.FreeHGlobal(mem);
             }
             return resultValue;
         }
@@ -763,8 +784,8 @@ namespace TalviVel.Cdp.Service
 
         private static InterationInfo BuildIncrementInfo(IntPtr appHandle, string imageSetName, Int32 imageNumber)
         {
-            // The stored name is cut at the first NUL, but the raw buffer is still what gets
-            // passed to the native calls below.
+            // The stored name is cut at the first NUL; the name as given is what gets passed to
+            // the native calls below.
             InterationInfo info = new InterationInfo() { ImageNumber = imageNumber, ImageSetName = imageSetName.Trim().Split(new char[] { '\0' })[0] };
 
             uint isDisabled = 0;
@@ -774,17 +795,17 @@ namespace TalviVel.Cdp.Service
             result = NativeMethods.SbsImageIsDisabled(appHandle, imageSetName, ref isDisabled);
             info.Disabled = isDisabled == 1;
 
-            string driveCharList = new String(' ', 100);
-            int driveCharListSize = driveCharList.Length;
+            StringBuilder driveCharList = new StringBuilder(100);
+            int driveCharListSize = driveCharList.Capacity;
             result = NativeMethods.SbsImageGetEnabledDrives(appHandle, imageSetName, ref driveCharListSize, driveCharList);
             // NULs become spaces so that Trim and the later split on ' ' see plain space-separated
             // drive names.
-            info.DriveList = driveCharList.Replace('\0', ' ').Trim();
+            info.DriveList = driveCharList.ToString().Replace('\0', ' ').Trim();
 
-            string mountPointList = new String(' ', 100);
-            int mountPointListSize = mountPointList.Length;
-            string driveNameList = new String(' ', 100);
-            int driveNameListSize = driveNameList.Length;
+            StringBuilder mountPointList = new StringBuilder(100);
+            int mountPointListSize = mountPointList.Capacity;
+            StringBuilder driveNameList = new StringBuilder(100);
+            int driveNameListSize = driveNameList.Capacity;
             
             SYSTEMTIME createdDateTime = new SYSTEMTIME();
             SYSTEMTIME endDateTime = new SYSTEMTIME();
@@ -797,7 +818,7 @@ namespace TalviVel.Cdp.Service
             // DateTime.MinValue instead of being converted.
             info.CreatedDateTime = createdDateTime.IsEmpty() ? DateTime.MinValue : SYSTEMTIME.ToDateTime(createdDateTime);
             info.EndDateTime = endDateTime.IsEmpty() ? DateTime.MinValue : SYSTEMTIME.ToDateTime(endDateTime);
-            info.MountedDrives = driveNameList.Replace('\0', ' ').Trim();
+            info.MountedDrives = driveNameList.ToString().Replace('\0', ' ').Trim();
 
             // Figure out how big the backup drives are
             var driveArray = info.DriveList.Split(new char[] { ' ' });

@@ -117,11 +117,11 @@ namespace TalviVel.Cdp.Service
                     catch (Exception ex)
                     {
                         LoggerHelper.LogException(ex);
+                        // The set was not disabled, so the local flag stays as it was.
+                        return;
                     }
                 }
 
-                // Assigned even if DisableImageSet threw, so the local flag can disagree with the
-                // image manager until the getter is read again.
                 _enabled = value;
             }
         }
@@ -753,7 +753,7 @@ namespace TalviVel.Cdp.Service
                     throw new Exception("ImageManagerApi.GetPoolFreeSpace failed: " + result.StatusMessage);
                 }
 
-                int percent = (int)((drive.PoolSize / freeSpace) * 100);
+                int percent = (int)(freeSpace * 100 / drive.PoolSize);
                 freeSpacePercents.Add(percent);
             }
 

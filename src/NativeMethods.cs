@@ -1,11 +1,13 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace TalviVel.Cdp.Service
 {
     /// <summary>
     /// P/Invoke declarations for ImageManagerAPI.dll. Every string is marshalled as UTF-16
-    /// (CharSet.Unicode), and each call returns a uint status code.
+    /// (CharSet.Unicode), and each call returns a uint status code. Text that the native side
+    /// writes comes back through a StringBuilder, whose capacity is the buffer size in chars.
     /// </summary>
     internal static class NativeMethods
     {
@@ -140,7 +142,7 @@ namespace TalviVel.Cdp.Service
             [MarshalAs(UnmanagedType.Bool)]
             bool direction,  // that's never really used!  
             ref int imageSetNameSize,             // IntPtr, in/out, number of chars
-            string imageSetName,
+            StringBuilder imageSetName,
             ref Int32 imageNumber,
             ref IntPtr token);  //token is said to point at what was just returned...
 
@@ -156,7 +158,7 @@ namespace TalviVel.Cdp.Service
         [DllImport("ImageManagerAPI.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern uint SbsImageNextIteration(IntPtr appHandle, [MarshalAs(UnmanagedType.Bool)]bool direction,
             ref IntPtr token, ref int nextImageSetNameSize,             // IntPtr, in/out, number of chars
-            string nextImageSetName,
+            StringBuilder nextImageSetName,
             ref Int32 nextImageNumber);
 
         /// <summary>
@@ -327,7 +329,7 @@ namespace TalviVel.Cdp.Service
         /// <param name="driveLetters">The drive letters.</param>
         /// <returns>SSC status</returns>
         [DllImport("ImageManagerAPI.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        internal static extern uint SbsImageGetEnabledDrives(IntPtr appHandle, string imageSetName, ref int driveLettersSize, string driveLetters);
+        internal static extern uint SbsImageGetEnabledDrives(IntPtr appHandle, string imageSetName, ref int driveLettersSize, StringBuilder driveLetters);
 
         /// <summary>
         /// Import from ImageManagerAPI.dll. Gets the drive info.
@@ -346,7 +348,7 @@ namespace TalviVel.Cdp.Service
         /// <returns>SSC status</returns>
         [DllImport("ImageManagerAPI.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern uint SbsImageGetDriveInfo(IntPtr appHandle, string imageSetName, Int32 imageNumber,
-            string driveName, ref int driveNameSize, string driveNames, ref int mountPathsSize, string mountPaths,
+            string driveName, ref int driveNameSize, StringBuilder driveNames, ref int mountPathsSize, StringBuilder mountPaths,
                 ref SYSTEMTIME time, ref SYSTEMTIME endtime);
 
         /// <summary>
