@@ -532,8 +532,11 @@ namespace TalviVel.Cdp.Service
             try
             {
                 // Cleared before the new restore is queued, so GetRestoreStatus shows only entries
-                // for this restore.
-                StatusManager.Instance.Status.RestoreStatusList.Clear();
+                // for this restore. The lock is the one GetRestoreStatus copies the list under.
+                lock (StatusManager.Instance)
+                {
+                    StatusManager.Instance.Status.RestoreStatusList.Clear();
+                }
                 List<Object> parameterList = new List<Object>();
                 // Order matters: image set name, image number, then the drive pairs, as the
                 // coordinator's restore operation consumes them.
@@ -657,7 +660,8 @@ namespace TalviVel.Cdp.Service
                 worker.DoWork +=
                     (object sender, DoWorkEventArgs e) =>
                     {
-                        // The coordinator is disposed before CancelOperation is called on it.
+                        // The coordinator is disposed before CancelOperation is called on it, so its
+                        // timers start no new operation while the running one is canceled.
                         this.m_serviceCoordinator.Dispose();
                         this.m_serviceCoordinator.CancelOperation();
 
@@ -1010,8 +1014,8 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception ex)
             {
-                // On any failure an empty page object is returned.
-                string emsg = ex.Message;
+                // On any failure the error is logged and an empty page object is returned.
+                LoggerHelper.LogException(new Exception("ListIncrementsByPage failed", ex));
             }
 
             return retVal;
@@ -1076,7 +1080,7 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception ex)
             {
-                string emsg = ex.Message;
+                LoggerHelper.LogException(new Exception("ListIncrementsByPageAndInterationInfo failed", ex));
             }
 
             return retVal;

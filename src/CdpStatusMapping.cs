@@ -31,14 +31,14 @@ namespace TalviVel.Cdp.Service
         /// </summary>
         public ConditionStatusMapping()
         {
-            System.IO.Stream s = Helpers.GetEmbeddedResource("CdpConditionStatusMapping.xml");
-
-            XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(s, new XmlDictionaryReaderQuotas());
-
-            // The resource must be in DataContractSerializer's dictionary format for exactly this
-            // key and value type.
-            DataContractSerializer ser = new DataContractSerializer(typeof(Dictionary<CdpConditionsTypes, CdpServiceStatus>));
-            _mapList = (Dictionary<CdpConditionsTypes, CdpServiceStatus>)ser.ReadObject(reader, true);
+            using (System.IO.Stream s = Helpers.GetEmbeddedResource("CdpConditionStatusMapping.xml"))
+            using (XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(s, new XmlDictionaryReaderQuotas()))
+            {
+                // The resource must be in DataContractSerializer's dictionary format for exactly this
+                // key and value type.
+                DataContractSerializer ser = new DataContractSerializer(typeof(Dictionary<CdpConditionsTypes, CdpServiceStatus>));
+                _mapList = (Dictionary<CdpConditionsTypes, CdpServiceStatus>)ser.ReadObject(reader, true);
+            }
         }
 
         /// <summary>

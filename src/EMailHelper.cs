@@ -15,18 +15,20 @@ namespace TalviVel.Cdp.Service
                 !string.IsNullOrEmpty(notifyConfig.RecipientAddresses) &&
                 !string.IsNullOrEmpty(notifyConfig.OutgoingMailServer))
             {
-                SmtpClient client = new SmtpClient();
-                client.Host = notifyConfig.OutgoingMailServer;
-
-                // Port 0 means unset, so SmtpClient keeps its default port.
-                if (notifyConfig.OutgoingMailPort != 0)
+                using (SmtpClient client = new SmtpClient())
                 {
-                    client.Port = notifyConfig.OutgoingMailPort;
-                }
+                    client.Host = notifyConfig.OutgoingMailServer;
 
-                client.Credentials = notifyConfig.UserCredential;
-                client.Send(notifyConfig.FromAddress, toAddresses, subject, body);
-                sent = true;
+                    // Port 0 means unset, so SmtpClient keeps its default port.
+                    if (notifyConfig.OutgoingMailPort != 0)
+                    {
+                        client.Port = notifyConfig.OutgoingMailPort;
+                    }
+
+                    client.Credentials = notifyConfig.UserCredential;
+                    client.Send(notifyConfig.FromAddress, toAddresses, subject, body);
+                    sent = true;
+                }
             }
 
             return sent;

@@ -81,12 +81,13 @@ namespace TalviVel.Cdp.Service
                     m_imageConfig = CdpImageConfiguration.Load();
                     TalviVel.Cdp.Service.InterationInfo lastIncrement = BackupImageSets.Instance.LastIncrement;
 
-                    // Minutes is only the minutes part of the TimeSpan, 0 to 59: a run of 1 h 5
-                    // min gives 5, so runs of an hour or more can go unnoticed.
-                    if ((lastIncrement.EndDateTime - lastIncrement.CreatedDateTime).Minutes > m_imageConfig.Interval)
+                    // The whole run time in seconds is compared with the interval, which is in
+                    // seconds.
+                    if ((lastIncrement.EndDateTime - lastIncrement.CreatedDateTime).TotalSeconds > m_imageConfig.Interval)
                     {
                         //An increment ran too long - generate an emergency increment and report it
-                        BackupImageSets.Instance.GenerateIncrement();
+                        if (BackupImageSets.Instance.GenerateIncrement() != TalviVel.Cdp.Service.OperationResult.Completed)
+                            throw new Exception("The emergency increment was not generated");
                         Helpers.ReportCdpCondition(CdpCondition.IncrementRanTooLong, "An emergency increment was generated due to a missed schedule increment. Please re-configure CDP to prevent further issues.");
                     }
                     else
@@ -134,8 +135,8 @@ namespace TalviVel.Cdp.Service
             {
                 m_imageConfig = CdpImageConfiguration.Load();
 
-                // Interval is added here as seconds but compared as minutes above. For example,
-                // with 900 an increment is due 15 minutes after the last one was created.
+                // Interval is in seconds. For example, with 900 an increment is due 15 minutes after
+                // the last one was created.
                 if (DateTime.Now >= lastIncrement.CreatedDateTime.AddSeconds(m_imageConfig.Interval))
                 {
                     // Increment overdue, generate a new one

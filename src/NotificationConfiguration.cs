@@ -197,7 +197,7 @@ namespace TalviVel.Cdp.Service
 			{
 				DataContractSerializer serializer = new DataContractSerializer(typeof(NotificationConfiguration));
 				// FileMode.Create truncates an existing file, so a serializer failure partway can
-				// leave it incomplete. The exception is logged and not rethrown.
+				// leave it incomplete. The exception is logged and rethrown.
 				using (FileStream stream = new FileStream(ServiceConst.NOTIFICATION_FILE_NAME, FileMode.Create, FileAccess.Write, FileShare.None))
 				{
 					serializer.WriteObject(stream, this);
@@ -207,6 +207,7 @@ namespace TalviVel.Cdp.Service
 			catch (Exception e)
 			{
 				LoggerHelper.LogMessage("Error serializing NotificationConfiguration.\n" + e.Message);
+				throw;
 			}
 		}
 
@@ -240,30 +241,33 @@ namespace TalviVel.Cdp.Service
 		/// </summary>
 		public static NotificationConfiguration DefaultSetting()
 		{
-			Stream stream = Helpers.GetEmbeddedResource("DefaultNotificationConfiguration.xml");
-
-			NotificationConfiguration result;
-
-			if (stream != null)
+			using (Stream stream = Helpers.GetEmbeddedResource("DefaultNotificationConfiguration.xml"))
 			{
-				// Default quotas are used for reading the embedded resource. The reader and the
-				// resource stream are not disposed here.
-				XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(stream, new XmlDictionaryReaderQuotas());
-				DataContractSerializer serializer = new DataContractSerializer(typeof(NotificationConfiguration));
-				// The verifyObjectName argument of true requires the root element to match the
-				// NotificationConfiguration contract name. A mismatch throws, and that exception
-				// is not caught.
-				result = (NotificationConfiguration)serializer.ReadObject(reader, true);
-			}
-			else
-			{
-				LoggerHelper.WriteError("CdpClientService", "Embeeded resource DefaultNotificationConfiguration.xml not found");
-				// Without the resource, the result holds only an empty dictionary and default
-				// field values.
-				result = new NotificationConfiguration();
-			}
+				NotificationConfiguration result;
 
-			return result;
+				if (stream != null)
+				{
+					// Default quotas are used for reading the embedded resource. The reader and the
+					// resource stream are disposed when it has been read.
+					using (XmlDictionaryReader reader = XmlDictionaryReader.CreateTextReader(stream, new XmlDictionaryReaderQuotas()))
+					{
+						DataContractSerializer serializer = new DataContractSerializer(typeof(NotificationConfiguration));
+						// The verifyObjectName argument of true requires the root element to match the
+						// NotificationConfiguration contract name. A mismatch throws, and that exception
+						// is not caught.
+						result = (NotificationConfiguration)serializer.ReadObject(reader, true);
+					}
+				}
+				else
+				{
+					LoggerHelper.WriteError("CdpClientService", "Embeeded resource DefaultNotificationConfiguration.xml not found");
+					// Without the resource, the result holds only an empty dictionary and default
+					// field values.
+					result = new NotificationConfiguration();
+				}
+
+				return result;
+			}
 		}
 
 		/// <summary>

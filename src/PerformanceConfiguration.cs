@@ -15,7 +15,7 @@ namespace TalviVel.Cdp.Service
         public int WriteInactivityRetry { get; set; }
 
         /// <summary>
-        /// Errors are logged and swallowed, so the caller cannot tell if the file was written.
+        /// Errors are logged and rethrown, so the caller learns that the file was not written.
         /// FileMode.Create truncates any existing file.
         /// </summary>
         public void Save()
@@ -32,6 +32,7 @@ namespace TalviVel.Cdp.Service
             catch (System.Exception ex)
             {
                 TalviVel.Cdp.Service.LoggerHelper.LogMessage("Error serializing PerformanceConfiguration.\n" + ex.Message);
+                throw;
             }
         }
 
@@ -82,9 +83,8 @@ namespace TalviVel.Cdp.Service
             catch (System.Exception ex)
             {
                 TalviVel.Cdp.Service.LoggerHelper.LogMessage("Error deserializing PerformanceConfiguration.\n" + ex.Message);
-                // If the file is unreadable, the result is a bare instance with default enum and 0
-                // retry, not DefaultSetting.
-                configObj = new PerformanceConfiguration();
+                // If the file is unreadable, the defaults are used, as for a missing file.
+                configObj = DefaultSetting();
             }
 
             return configObj;

@@ -9,10 +9,13 @@ namespace TalviVel.Cdp.Service
 
         public static bool DoesNodeExist(string nodeName)
         {
-            // OpenSubKey returns null if the key is absent, so the next line throws when the image
+            // OpenSubKey returns null if the key is absent, so GetSubKeyNames throws when the image
             // manager key does not exist. The name is matched case-insensitively.
-            RegistryKey rootVolumeKey = Registry.LocalMachine.OpenSubKey(SBS_MANAGER_ROOT);
-            string[] volumeNodes = rootVolumeKey.GetSubKeyNames();
+            string[] volumeNodes;
+            using (RegistryKey rootVolumeKey = Registry.LocalMachine.OpenSubKey(SBS_MANAGER_ROOT))
+            {
+                volumeNodes = rootVolumeKey.GetSubKeyNames();
+            }
 
             bool nodeExists = false;
             foreach (string volumeNode in volumeNodes)
@@ -33,18 +36,20 @@ namespace TalviVel.Cdp.Service
         /// </summary>
         public static string[] GetImageList(string applicationName)
         {
-            RegistryKey imageMgrRegKey = Registry.LocalMachine.OpenSubKey(
-                string.Format(@"{0}\{1}", SBS_MANAGER_ROOT, applicationName));
-
-            return imageMgrRegKey.GetSubKeyNames();
+            using (RegistryKey imageMgrRegKey = Registry.LocalMachine.OpenSubKey(
+                string.Format(@"{0}\{1}", SBS_MANAGER_ROOT, applicationName)))
+            {
+                return imageMgrRegKey.GetSubKeyNames();
+            }
         }
 
         public static string[] GetImageSetList(string applicationName)
         {
-            RegistryKey imageMgrRegKey = Registry.LocalMachine.OpenSubKey(
-                string.Format(@"{0}\{1}", SBS_MANAGER_ROOT, applicationName));
-
-            return imageMgrRegKey.GetSubKeyNames();
+            using (RegistryKey imageMgrRegKey = Registry.LocalMachine.OpenSubKey(
+                string.Format(@"{0}\{1}", SBS_MANAGER_ROOT, applicationName)))
+            {
+                return imageMgrRegKey.GetSubKeyNames();
+            }
         }
     }
 }

@@ -266,9 +266,6 @@ namespace TalviVel.Cdp.Service
 
 				try
 				{
-					// World of multi-threaded programming - this setting indicates to the status update thread 
-					// which status to update.
-					this.m_backgroundOperation = OperationType.Backup;
 					result = this.PerformBackgroundOperation( OperationType.Backup, null );
 				} // try
 				catch ( Exception ex )
@@ -291,9 +288,6 @@ namespace TalviVel.Cdp.Service
 
 				try
 				{
-					// World of multi-threaded programming - this setting indicates to the status update thread 
-					// which status to update.
-					this.m_backgroundOperation = OperationType.Baseline;
 					result = this.PerformBackgroundOperation( OperationType.Baseline, null );
 				} // try
 				catch ( Exception ex )
@@ -313,9 +307,6 @@ namespace TalviVel.Cdp.Service
 
 				try
 				{
-					// World of multi-threaded programming - this setting indicates to the status update thread 
-					// which status to update.
-					this.m_backgroundOperation = OperationType.Rebaseline;
 					result = this.PerformBackgroundOperation( OperationType.Rebaseline, null );
 				} // try
 				catch ( Exception ex )
@@ -347,8 +338,6 @@ namespace TalviVel.Cdp.Service
 					argument.Add( imageNumber );
 					argument.Add( driveList );
 
-					// Thread dance - this setting indicates to the status update thread which status to update.
-					this.m_backgroundOperation = OperationType.Restore;
 					result = this.PerformBackgroundOperation( OperationType.Restore, argument );
 				} // try
 				catch ( Exception ex )
@@ -534,6 +523,11 @@ namespace TalviVel.Cdp.Service
 						LoggerHelper.LogMessage( "SyncPoint obtained" );
 
 						this.m_syncPoint = 1;
+
+						// World of multi-threaded programming - this setting indicates to the status update thread 
+						// which status to update. It is set only here, so a refused call leaves the running
+						// operation's type as it is.
+						this.m_backgroundOperation = opType;
 						 
 						// 
 						// All systems are go. Do the Increment generation on a different thread
@@ -634,8 +628,8 @@ namespace TalviVel.Cdp.Service
 			{
 				try
 				{
-					// The worker methods catch their own exceptions, so failures seldom show up in
-					// e.Error.
+					// A failed baseline or rebaseline shows up in e.Error; the increment and restore
+					// workers catch their own exceptions.
 					if ( e.Error != null )
 					{
 						Exception exception = new Exception( "BackgroundWorker failed with an exception", e.Error );
@@ -657,8 +651,8 @@ namespace TalviVel.Cdp.Service
 				finally
 				{
 					LoggerHelper.LogMessage( "SyncPoint being released" );
-					this.m_syncPoint = 0;
 					this.m_backgroundOperation = OperationType.Unknown;
+					this.m_syncPoint = 0;
 				}// finally
 			} // worker_Completed ()
 
@@ -701,6 +695,9 @@ namespace TalviVel.Cdp.Service
 				{
 					Exception exception = new Exception( "Rebaseline failed in BackgroundWorker thread", ex );
 					LoggerHelper.LogException( exception );
+					// Rethrown, so that neither the completion handler nor the timer path goes on
+					// with increments after a failed rebaseline.
+					throw exception;
 				} // catch ()
 			} // worker_Rebaseline ()
 
@@ -720,6 +717,8 @@ namespace TalviVel.Cdp.Service
 				{
 					Exception exception = new Exception( "Baseline failed in BackgroundWorker thread", ex );
 					LoggerHelper.LogException( exception );
+					// Rethrown, so that the completion handler does not enable increments.
+					throw exception;
 				} // catch ()
 			} // worker_Baseline ()
 

@@ -64,6 +64,9 @@ namespace TalviVel.Cdp.Service
 				System.Threading.Timer baselineTimer = new System.Threading.Timer(tcb, null, initialDueTimeMiliSeconds, WEEKINMILLISECOND);
 				m_baselineTimerList.Add(baselineTimer);
 			}
+
+			// The timers are live again, so the next Dispose releases them.
+			disposed = false;
 		}
 
 		/// <summary>
@@ -152,8 +155,10 @@ namespace TalviVel.Cdp.Service
 
 					while (opResult == OperationResult.WIPFailure)
 					{
-						AutoResetEvent waitHandle = new AutoResetEvent(false);
-						opResult = PerformBackgroundOperation(OperationType.Rebaseline, null, waitHandle);
+						using (AutoResetEvent waitHandle = new AutoResetEvent(false))
+						{
+							opResult = PerformBackgroundOperation(OperationType.Rebaseline, null, waitHandle);
+						}
 
 						//If retry fails due to WIP Failure, we report the condition
 						if (opResult == OperationResult.WIPFailure)
@@ -211,7 +216,9 @@ namespace TalviVel.Cdp.Service
 					{
 						opResult = GenerateIncrement(IncrementGenerationMode.Auto);
 
-						Helpers.ReportCdpCondition(CdpCondition.IncrementRanTooLong, "An emergency increment was generated due to a missed schedule increment. Please re-configure CDP to prevent further issues.");
+						// A canceled or failed emergency increment keeps its own report.
+						if (opResult == OperationResult.Completed)
+							Helpers.ReportCdpCondition(CdpCondition.IncrementRanTooLong, "An emergency increment was generated due to a missed schedule increment. Please re-configure CDP to prevent further issues.");
 					}
 				}
 			}
@@ -232,8 +239,10 @@ namespace TalviVel.Cdp.Service
 
 			while (opResult == OperationResult.WIPFailure && StatusManager.Instance.Status.CdpServiceState == CdpServiceState.Running)
 			{
-				AutoResetEvent waitHandle = new AutoResetEvent(false);
-				opResult = PerformBackgroundOperation(OperationType.Backup, mode, waitHandle);
+				using (AutoResetEvent waitHandle = new AutoResetEvent(false))
+				{
+					opResult = PerformBackgroundOperation(OperationType.Backup, mode, waitHandle);
+				}
 
 				//If retry fails due to WIP Failure, we report the condition
 				if (opResult == OperationResult.WIPFailure)
@@ -295,7 +304,8 @@ namespace TalviVel.Cdp.Service
 							//generate an increment now
 							opResult = GenerateIncrement(IncrementGenerationMode.Auto);
 
-							Helpers.ReportCdpCondition(CdpCondition.IncrementRanTooLong, "An emergency increment was generated due to a missed schedule increment. Please re-configure CDP to prevent further issues.");
+							if (opResult == OperationResult.Completed)
+								Helpers.ReportCdpCondition(CdpCondition.IncrementRanTooLong, "An emergency increment was generated due to a missed schedule increment. Please re-configure CDP to prevent further issues.");
 						}
 					}
 				}
@@ -646,9 +656,11 @@ namespace TalviVel.Cdp.Service
 		/// </summary>
 		private void MonitorOFMBkupPendingEvent()
 		{
-			if (m_currentOperation == OperationType.Backup
-				|| m_currentOperation == OperationType.Baseline
-				|| m_currentOperation == OperationType.Rebaseline)
+			// Read once: the operation may finish and reset the field while this thread waits.
+			OperationType currentOperation = m_currentOperation;
+			if (currentOperation == OperationType.Backup
+				|| currentOperation == OperationType.Baseline
+				|| currentOperation == OperationType.Rebaseline)
 			{
 				if (waitHandlerOFMBkupPending == null)
 					waitHandlerOFMBkupPending =
@@ -658,10 +670,10 @@ namespace TalviVel.Cdp.Service
 				if (WaitHandle.WaitAny(waitHandles) == 0)
 				{
 					LoggerHelper.LogMessage("OFMBkupPending event raised. Canceling the current operation");
-					BackupImageSets.Instance.CancelOperation(m_currentOperation);
+					BackupImageSets.Instance.CancelOperation(currentOperation);
 					// Only Backup reports IncrementCanceled; Baseline and Rebaseline both report
 					// RebaselineCanceled.
-					if (m_currentOperation == OperationType.Backup)
+					if (currentOperation == OperationType.Backup)
 						Helpers.ReportCdpCondition(CdpCondition.IncrementCanceled, "OFM Backup is in progress");
 					else
 						Helpers.ReportCdpCondition(CdpCondition.RebaselineCanceled, "OFM Backup is in progress");
@@ -750,10 +762,10 @@ namespace TalviVel.Cdp.Service
 				}
 				finally
 				{
-					m_syncPoint = 0;
 					StopStatusUpdateThread();
 					StopMonitoringOFMBkupPending();
 					m_currentOperation = OperationType.Unknown;
+					m_syncPoint = 0;
 				}
 			}
 			else
@@ -854,10 +866,10 @@ namespace TalviVel.Cdp.Service
 				}
 				finally
 				{
-					m_syncPoint = 0;
 					StopStatusUpdateThread();
 					StopMonitoringOFMBkupPending();
 					m_currentOperation = OperationType.Unknown;
+					m_syncPoint = 0;
 				}
 			}
 			else if (m_currentOperation == OperationType.Rebaseline)
@@ -942,10 +954,10 @@ namespace TalviVel.Cdp.Service
 				}
 				finally
 				{
-					m_syncPoint = 0;
 					StopStatusUpdateThread();
 					StopMonitoringOFMBkupPending();
 					m_currentOperation = OperationType.Unknown;
+					m_syncPoint = 0;
 					// Runs after the flag is freed so the set's condition is reported even when
 					// the increment threw or was skipped.
 					IsInValidState(BackupImageSets.Instance);
@@ -979,7 +991,10 @@ namespace TalviVel.Cdp.Service
 				{
 					m_currentOperation = OperationType.Restore;
 
-					StatusManager.Instance.Status.RestoreStatusList.Clear();
+					lock (StatusManager.Instance)
+					{
+						StatusManager.Instance.Status.RestoreStatusList.Clear();
+					}
 
 					Helpers.ReportCdpCondition(CdpCondition.RestoreInProgress, string.Empty);
 
@@ -1006,9 +1021,9 @@ namespace TalviVel.Cdp.Service
 				}
 				finally
 				{
-					m_syncPoint = 0;
 					StopStatusUpdateThread();
 					m_currentOperation = OperationType.Unknown;
+					m_syncPoint = 0;
 				}
 			}
 			else
@@ -1053,8 +1068,8 @@ namespace TalviVel.Cdp.Service
 				}
 				finally
 				{
-					m_syncPoint = 0;
 					m_currentOperation = OperationType.Unknown;
+					m_syncPoint = 0;
 				}
 			}
 			else
@@ -1099,8 +1114,8 @@ namespace TalviVel.Cdp.Service
 				}
 				finally
 				{
-					m_syncPoint = 0;
 					m_currentOperation = OperationType.Unknown;
+					m_syncPoint = 0;
 				}
 			}
 			else
@@ -1117,9 +1132,10 @@ namespace TalviVel.Cdp.Service
 		#region Helper Method
 
 		/// <summary>
-		/// Returns false for unavailable, restore-only, unusable, not-found or
-		/// set-and-app-not-found conditions. A reduced set stays valid but is still reported. Every
-		/// other condition is valid and unreported.
+		/// Returns false for a disabled set while CDP runs or is suspended, and for unavailable,
+		/// restore-only, unusable, not-found or set-and-app-not-found conditions. A reduced set is
+		/// still reported, and stays valid unless it is disabled. Every other condition is valid and
+		/// unreported.
 		/// </summary>
 		public bool IsInValidState(BackupImageSets instance)
 		{
@@ -1161,7 +1177,6 @@ namespace TalviVel.Cdp.Service
 
 			if (condition == (int)CdpCondition.CurrentSetIsReduced)
 			{
-				isValid = true;
 				statusOverrideIf = CdpCondition.CurrentSetIsReduced;
 			}
 			else if (condition == (int)(CdpCondition.CurrentSetIsUnavailable))
@@ -1191,7 +1206,6 @@ namespace TalviVel.Cdp.Service
 			}
 			else
 			{
-				isValid = true;
 				notifiedSetIsReduced = false;
 			}
 

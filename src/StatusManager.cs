@@ -297,8 +297,9 @@ namespace TalviVel.Cdp.Service
         }
 
         /// <summary>
-        /// Sends an e-mail when the item allows it and one of the category switches matches. Both
-        /// Error switches, NotifyFailure and NotifyError, select the same Error items.
+        /// Sends an e-mail when the item allows it and one of the category switches, or the
+        /// successful baseline or restore switch, matches. Both Error switches, NotifyFailure and
+        /// NotifyError, select the same Error items.
         /// </summary>
         private void NotifyCdpCondition(NotificationConfiguration notifyConfig, NotificationItem notifyItem)
         {
@@ -307,9 +308,9 @@ namespace TalviVel.Cdp.Service
                 ((notifyConfig.NotifySuccessfulCompletion && notifyItem.ConditionType == CdpConditionType.SuccessfulCompletion) ||
                 (notifyConfig.NotifyFailure && notifyItem.ConditionType == CdpConditionType.Error) ||
                 (notifyConfig.NotifyWarning && notifyItem.ConditionType == CdpConditionType.Warning) ||
-                (notifyConfig.NotifyError && notifyItem.ConditionType == CdpConditionType.Error)) || 
+                (notifyConfig.NotifyError && notifyItem.ConditionType == CdpConditionType.Error) || 
                 (notifyConfig.NotifySuccessfulBaseline && (_lastEntry.Condition == CdpCondition.BaselineCompleted || _lastEntry.Condition == CdpCondition.RebaselineCompleted)) || 
-                (notifyConfig.NotifySuccessfulRestore && (_lastEntry.Condition == CdpCondition.RestoreCompleted))
+                (notifyConfig.NotifySuccessfulRestore && (_lastEntry.Condition == CdpCondition.RestoreCompleted)))
                 )
             {
                 string recipientList = notifyConfig.RecipientAddresses;

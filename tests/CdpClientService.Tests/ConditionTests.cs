@@ -44,6 +44,30 @@ namespace CdpClientService.Tests
             }
         }
 
+        [Fact]
+        public void DisabledSetWhileSuspendedIsReportedInsteadOfIncremented()
+        {
+            using (RunningService service = RunningService.Start())
+            {
+                service.Configure(service.Configuration());
+                string set = service.Client.GetLastIncrement().ImageSetName;
+                Assert.True(service.Client.SuspendIncrementGeneration());
+
+                // The image manager disables the set while the service is down: its line in the
+                // stand-in's state file ends with the disabled flag.
+                string state = Path.Combine(service.Root, "imagemanager", "state.txt");
+                File.WriteAllLines(state, File.ReadAllLines(state).Select(line => line.Contains("\t" + set + "\t") ? line.Substring(0, line.Length - 1) + "1" : line));
+                service.Restart();
+                Assert.Equal(CdpServiceState.Suspended, service.Client.GetStatus().CdpServiceState);
+
+                service.Client.CreateIncrement();
+                RunningService.WaitFor(() => service.Client.GetStatus().CdpServiceStatusType == CdpServiceStatusType.Error);
+                CdpServiceStatus status = service.Client.GetStatus();
+                Assert.Equal(CdpServiceState.Stopped, status.CdpServiceState);
+                Assert.Contains("Set is disabled", status.StausDescription);
+            }
+        }
+
         static int EventLogEntries(RunningService service, string message)
         {
             return Directory.GetFiles(service.EventLogFolder, "*", SearchOption.AllDirectories).Count(file => File.ReadAllText(file).Contains(message));
