@@ -802,23 +802,23 @@ namespace TalviVel.Cdp.Service
             // drive names.
             info.DriveList = driveCharList.ToString().Replace('\0', ' ').Trim();
 
-            StringBuilder mountPointList = new StringBuilder(100);
-            int mountPointListSize = mountPointList.Capacity;
             StringBuilder driveNameList = new StringBuilder(100);
             int driveNameListSize = driveNameList.Capacity;
+            StringBuilder mountPointList = new StringBuilder(100);
+            int mountPointListSize = mountPointList.Capacity;
             
             SYSTEMTIME createdDateTime = new SYSTEMTIME();
             SYSTEMTIME endDateTime = new SYSTEMTIME();
 
             // Passing null for the drive name asks for information covering the whole image rather
             // than a single drive.
-            result = NativeMethods.SbsImageGetDriveInfo(appHandle, imageSetName, imageNumber, null, ref mountPointListSize, mountPointList,
-                                                        ref driveNameListSize, driveNameList, ref createdDateTime, ref endDateTime);
+            result = NativeMethods.SbsImageGetDriveInfo(appHandle, imageSetName, imageNumber, null, ref driveNameListSize, driveNameList,
+                                                        ref mountPointListSize, mountPointList, ref createdDateTime, ref endDateTime);
             // An all-empty SYSTEMTIME means the time was not provided, so it maps to
             // DateTime.MinValue instead of being converted.
             info.CreatedDateTime = createdDateTime.IsEmpty() ? DateTime.MinValue : SYSTEMTIME.ToDateTime(createdDateTime);
             info.EndDateTime = endDateTime.IsEmpty() ? DateTime.MinValue : SYSTEMTIME.ToDateTime(endDateTime);
-            info.MountedDrives = driveNameList.ToString().Replace('\0', ' ').Trim();
+            info.MountedDrives = mountPointList.ToString().Replace('\0', ' ').Trim();
 
             // Figure out how big the backup drives are
             var driveArray = info.DriveList.Split(new char[] { ' ' });

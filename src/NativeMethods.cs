@@ -373,13 +373,13 @@ namespace TalviVel.Cdp.Service
         /// <param name="appName">Name of the app.</param>
         /// <param name="imageSetName">Name of the image set.</param>
         /// <param name="opsInProgress">The ops in progress.</param>
-        /// <param name="imageSetNameSize">Size of the image set name.</param>
+        /// <param name="opsBufSizeInBytes">Size of the ops buffer in bytes.</param>
         /// <returns>SSC status</returns>
         [DllImport("ImageManagerAPI.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         internal static extern uint SbsImageGetOps(string appName, string imageSetName,
             [MarshalAs(UnmanagedType.SysInt)]
             IntPtr opsInProgress,
-            ref int imageSetNameSize);
+            ref int opsBufSizeInBytes);
 
         /// <summary>
         /// Import from ImageManagerAPI.dll. Prioritizes the op.
