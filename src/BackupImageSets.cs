@@ -68,16 +68,16 @@ namespace TalviVel.Cdp.Service
         {
             get
             {
-                List<InterationInfo> intList = IncrementList;
+                List<InterationInfo> incrementList = IncrementList;
                 List<InterationInfo> mountList = new List<InterationInfo>();
 
-                if (intList != null)
+                if (incrementList != null)
                 {
-                    foreach (InterationInfo int1 in intList)
+                    foreach (InterationInfo increment in incrementList)
                     {
-                        if (!string.IsNullOrEmpty(int1.MountedDrives))
+                        if (!string.IsNullOrEmpty(increment.MountedDrives))
                         {
-                            mountList.Add(int1);
+                            mountList.Add(increment);
                         }
                     }
                 }
@@ -168,9 +168,9 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception exc)
             {
-                Exception exc1 = new Exception("Failed to baseline", exc);
+                Exception exception = new Exception("Failed to baseline", exc);
                 LoggerHelper.LogException(exc);
-                throw exc1;
+                throw exception;
             }
         }
 
@@ -219,16 +219,16 @@ namespace TalviVel.Cdp.Service
                         _currImageSet = null;
                     }
 
-                    ImageSet imgSet1 = new ImageSet { ImageConfiguration = _imageConfig };
-                    imgSet1.Create();
-                    _currImageSet = imgSet1;
+                    ImageSet newImageSet = new ImageSet { ImageConfiguration = _imageConfig };
+                    newImageSet.Create();
+                    _currImageSet = newImageSet;
                 }
             }
             catch (Exception exc)
             {
-                Exception exc1 = new Exception("Failed to baseline", exc);
+                Exception exception = new Exception("Failed to baseline", exc);
                 LoggerHelper.LogException(exc);
-                throw exc1;
+                throw exception;
             }
         }
 
@@ -368,9 +368,9 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception exc)
             {
-                Exception exc1 = new Exception("Failed in BackupImageSets:GetOperationStatus()" + exc.Message, exc);
-                LoggerHelper.LogException(exc1);
-                throw exc1;
+                Exception exception = new Exception("Failed in BackupImageSets:GetOperationStatus()" + exc.Message, exc);
+                LoggerHelper.LogException(exception);
+                throw exception;
             }
 
             return result;

@@ -76,14 +76,14 @@ namespace TalviVel.Cdp.Service
                 }
                 else
                 {
-                    string strTmp = "SBSImageManager service is not running";
+                    string message = "SBSImageManager service is not running";
 
-                    LoggerHelper.WriteError("CdpClientService", strTmp);
+                    LoggerHelper.WriteError("CdpClientService", message);
 
                     Helpers.ReportCdpCondition(CdpCondition.SbsImageManagerNotRunning,
                                 "It appears that SbsImageManager is not running. Please start SbsImageManager via Service Control Management Console.");
 
-                    throw new Exception(strTmp);
+                    throw new Exception(message);
                 }
 
                 // Reached only when the imaging service is running and the app is registered, so
@@ -332,17 +332,17 @@ namespace TalviVel.Cdp.Service
         /// Compares by position, so the same drives in a different order count as different. Both
         /// lists must be non-null.
         /// </summary>
-        private bool ProtectedDrivesListIdentical(List<ImageDrive> list, List<ImageDrive> list_2)
+        private bool ProtectedDrivesListIdentical(List<ImageDrive> list, List<ImageDrive> otherList)
         {
             bool identical = true;
 
-            if (list.Count == list_2.Count)
+            if (list.Count == otherList.Count)
             {
                 for (int i = 0; i < list.Count; i++)
                 {
-                    if (  list[i].Drive != list_2[i].Drive
-                       || list[i].PoolLocation != list_2[i].PoolLocation 
-                       || list[i].PoolSize != list_2[i].PoolSize)
+                    if (  list[i].Drive != otherList[i].Drive
+                       || list[i].PoolLocation != otherList[i].PoolLocation 
+                       || list[i].PoolSize != otherList[i].PoolSize)
                     {
                         identical = false;
                         break;
@@ -1094,7 +1094,7 @@ namespace TalviVel.Cdp.Service
         /// </returns>
         public StatusUpdateData GetCdpSeriviceStatusSummary(int itemsPerPage, int page)
         {
-            StatusUpdateData statusUpdata = new StatusUpdateData();
+            StatusUpdateData statusUpdateData = new StatusUpdateData();
             try
             {
                 CdpServiceStatus cdpStatus = this.GetStatus();
@@ -1113,19 +1113,19 @@ namespace TalviVel.Cdp.Service
                 if (iterationInfosAry == null)
                     iterationInfosAry = new InterationInfo[0];
 
-                statusUpdata.Status = cdpStatus;
-                statusUpdata.LastIncrement = lastIncrement;
+                statusUpdateData.Status = cdpStatus;
+                statusUpdateData.LastIncrement = lastIncrement;
                 // Relies on ListMountedDrives never returning null.
-                statusUpdata.MountedDrives = lstMounted.ToArray();
-                statusUpdata.IncrementList = iterationInfos;
-                statusUpdata.ImageConfiguration = config;
+                statusUpdateData.MountedDrives = lstMounted.ToArray();
+                statusUpdateData.IncrementList = iterationInfos;
+                statusUpdateData.ImageConfiguration = config;
             }
             catch (Exception e)
             {
                 Exception iex = new Exception("GetCdpSeriviceStatusSummary() failed", e);
                 LoggerHelper.LogException(iex);
             }
-            return statusUpdata;
+            return statusUpdateData;
         }
 
         /// <summary>

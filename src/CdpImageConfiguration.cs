@@ -94,19 +94,19 @@ namespace TalviVel.Cdp.Service
 
                 foreach (ImageDrive d in ProtectedDrives)
                 {
-                    Boolean a = false;
+                    Boolean found = false;
                     for (Int32 n = 0; n < drives.Length; n++)
                     {
                         // Only the first character is compared, case-insensitively, so "c:\"
                         // matches "C:\"; an empty Drive string makes Substring throw.
                         if (String.Compare(d.Drive.Substring(0, 1), drives[n].Substring(0, 1), true) == 0)
                         {
-                            a = true;
+                            found = true;
                             break;
                         }
                     }
                     // One missing drive makes the whole result false.
-                    available &= a;
+                    available &= found;
                 }
 
                 return available;
@@ -121,18 +121,18 @@ namespace TalviVel.Cdp.Service
             get
             {
                 String[] drives = Directory.GetLogicalDrives();
-                Boolean a = false;
+                Boolean found = false;
 
                 for (Int32 n = 0; n < drives.Length; n++)
                 {
                     if (String.Compare(BackupDrive.Substring(0, 1), drives[n].Substring(0, 1), true) == 0)
                     {
-                        a = true;
+                        found = true;
                         break;
                     }
                 }
 
-                return a;
+                return found;
             }
         }
         

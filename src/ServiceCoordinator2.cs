@@ -151,7 +151,7 @@ namespace TalviVel.Cdp.Service
 				{
 					opResult = OperationResult.WIPFailure;
 					int retries = 0; 
-					PerformanceConfiguration instance = PerformanceConfiguration.Load();
+					PerformanceConfiguration performanceConfiguration = PerformanceConfiguration.Load();
 
 					while (opResult == OperationResult.WIPFailure)
 					{
@@ -166,7 +166,7 @@ namespace TalviVel.Cdp.Service
 							retries++;
 							// Equality means the report goes out once per pass of the outer loop,
 							// not on every later retry.
-							if (retries == instance.WriteInactivityRetry)
+							if (retries == performanceConfiguration.WriteInactivityRetry)
 							{
 								String message =
 									"CDP Agent will continue to retry the shadow copy acquisition and generate a Recovery Point. If your system was not busy when this problem occurred or if the problem persists, please contact Technical Support for further assistance.";
@@ -210,9 +210,9 @@ namespace TalviVel.Cdp.Service
 					// If the last increment took longer than the interval, one more increment is
 					// run directly on this timer thread and the overrun is reported. Example:
 					// interval 900 s, last increment ran 1,000 s.
-					InterationInfo interation = BackupImageSets.Instance.LastIncrement;
+					InterationInfo lastIncrement = BackupImageSets.Instance.LastIncrement;
 
-					if ((interation.EndDateTime - interation.CreatedDateTime).TotalSeconds > cdpImageConfiguration.Interval)
+					if ((lastIncrement.EndDateTime - lastIncrement.CreatedDateTime).TotalSeconds > cdpImageConfiguration.Interval)
 					{
 						opResult = GenerateIncrement(IncrementGenerationMode.Auto);
 
@@ -235,7 +235,7 @@ namespace TalviVel.Cdp.Service
 
 			int retries = 0;
 
-			PerformanceConfiguration instance = PerformanceConfiguration.Load();
+			PerformanceConfiguration performanceConfiguration = PerformanceConfiguration.Load();
 
 			while (opResult == OperationResult.WIPFailure && StatusManager.Instance.Status.CdpServiceState == CdpServiceState.Running)
 			{
@@ -248,7 +248,7 @@ namespace TalviVel.Cdp.Service
 				if (opResult == OperationResult.WIPFailure)
 				{
 					retries++;
-					if (retries == instance.WriteInactivityRetry)
+					if (retries == performanceConfiguration.WriteInactivityRetry)
 					{
 						String message =
 							"CDP Agent will continue to retry the shadow copy acquisition and generate a Recovery Point. If your system was not busy when this problem occurred or if the problem persists, please contact Technical Support for further assistance.";
@@ -297,9 +297,9 @@ namespace TalviVel.Cdp.Service
 					{
 						//check if last increment ran longer than the interval
 						CdpImageConfiguration cdpImageConfiguration = CdpImageConfiguration.Load();
-						InterationInfo interation = BackupImageSets.Instance.LastIncrement;
+						InterationInfo lastIncrement = BackupImageSets.Instance.LastIncrement;
 
-						if ((interation.EndDateTime - interation.CreatedDateTime).TotalSeconds > cdpImageConfiguration.Interval)
+						if ((lastIncrement.EndDateTime - lastIncrement.CreatedDateTime).TotalSeconds > cdpImageConfiguration.Interval)
 						{
 							//generate an increment now
 							opResult = GenerateIncrement(IncrementGenerationMode.Auto);
@@ -506,7 +506,7 @@ namespace TalviVel.Cdp.Service
 		private void UpdateOperationStatus()
 		{
 			bool newPriorityApplied = false;
-			PerformanceConfiguration instance = PerformanceConfiguration.Load();
+			PerformanceConfiguration performanceConfiguration = PerformanceConfiguration.Load();
 
 			// Polls every 2 seconds until the operation resets m_currentOperation to Unknown. The
 			// disk priority is applied once, after the first non-empty status list.
@@ -520,7 +520,7 @@ namespace TalviVel.Cdp.Service
 					{
 						try
 						{
-							newPriorityApplied = BackupImageSets.Instance.SetOperationPriority(Convert.ToInt32(instance.DiskAccessPriority));
+							newPriorityApplied = BackupImageSets.Instance.SetOperationPriority(Convert.ToInt32(performanceConfiguration.DiskAccessPriority));
 						}
 						catch (Exception e)
 						{
