@@ -47,7 +47,7 @@ namespace TalviVel.Cdp.Service
             {
                 // This single status code marks a user cancellation; a cancelled operation also
                 // fails IsSuccess if that code has failure severity.
-                if (m_statusValue == 0x80770016)
+                if (m_statusValue == SbsApiStatus.OPERATION_CANCELED)
                     return true;
 
                 return false;

@@ -520,14 +520,14 @@ namespace TalviVel.Cdp.Service
                 foreach (SbsImageSvc_op opStatus in operationList)
                 {
                     // Only unfinished operations are candidates. Backup, Baseline and Rebaseline
-                    // all match opType 1 and Restore matches opType 0, so asking for one backup
-                    // kind cancels every running backup-type operation.
+                    // all match SbsImageSvc_CreateImage and Restore matches SbsImageSvc_Restore, so
+                    // asking for one backup kind cancels every running backup-type operation.
                     if ((opStatus.percentDone) < 100)
                     {
-                        if (((opType == OperationType.Backup && opStatus.opType == 1)
-                            || ((opType == OperationType.Baseline) && opStatus.opType == 1)
-                            || ((opType == OperationType.Rebaseline) && opStatus.opType == 1)
-                            || ((opType == OperationType.Restore) && opStatus.opType == 0)))
+                        if (((opType == OperationType.Backup && opStatus.opType == SbsImageSvc_opData.SbsImageSvc_CreateImage)
+                            || ((opType == OperationType.Baseline) && opStatus.opType == SbsImageSvc_opData.SbsImageSvc_CreateImage)
+                            || ((opType == OperationType.Rebaseline) && opStatus.opType == SbsImageSvc_opData.SbsImageSvc_CreateImage)
+                            || ((opType == OperationType.Restore) && opStatus.opType == SbsImageSvc_opData.SbsImageSvc_Restore)))
                         {
                             result = imageManagerApi.CancelOperation("CDP_SCHEMA_1-V1.1", this.Name, Convert.ToInt32(opStatus.opId));
                             if (!result.IsSuccess)
@@ -615,8 +615,8 @@ namespace TalviVel.Cdp.Service
                     status.DevicePath = opStatus.devicePath;
                     status.Stage = (int)opStatus.stage;
 
-                    // Any opType other than 1 is reported as Restore.
-                    if (opStatus.opType == 1)
+                    // Any opType other than SbsImageSvc_CreateImage is reported as Restore.
+                    if (opStatus.opType == SbsImageSvc_opData.SbsImageSvc_CreateImage)
                     {
                         status.OperationType = OperationType.Backup;
                     }
