@@ -945,8 +945,7 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception e)
             {
-                Exception iex = new Exception("GetIncrementGenerationStatus() failed", e);
-                LoggerHelper.LogException(iex);                
+                LoggerHelper.LogException(new Exception("GetIncrementGenerationStatus() failed", e));
             }
             return retVal;
         }
@@ -968,8 +967,7 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception e)
             {
-                Exception iex = new Exception("GetRestoreStatus() failed", e);
-                LoggerHelper.LogException(iex);
+                LoggerHelper.LogException(new Exception("GetRestoreStatus() failed", e));
             }
             return retVal;
         }
@@ -1107,11 +1105,6 @@ namespace TalviVel.Cdp.Service
                 CdpImageConfiguration config =  this.GetCurrentImageConfiguration();
                 List<InterationInfo> lstMounted = this.ListMountedDrives();
                 IterationInfoPage iterationInfos = this.ListIncrementsByPage(itemsPerPage, page);
-                InterationInfo[] iterationInfosAry = ((iterationInfos == null) || (iterationInfos.IterationInfo == null)) ?
-                                                        new InterationInfo[0] : iterationInfos.IterationInfo;
-
-                if (iterationInfosAry == null)
-                    iterationInfosAry = new InterationInfo[0];
 
                 statusUpdateData.Status = cdpStatus;
                 statusUpdateData.LastIncrement = lastIncrement;
@@ -1122,8 +1115,7 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception e)
             {
-                Exception iex = new Exception("GetCdpSeriviceStatusSummary() failed", e);
-                LoggerHelper.LogException(iex);
+                LoggerHelper.LogException(new Exception("GetCdpSeriviceStatusSummary() failed", e));
             }
             return statusUpdateData;
         }
@@ -1143,8 +1135,7 @@ namespace TalviVel.Cdp.Service
             }
             catch (Exception exc)
             {
-                Exception iex = new Exception("GetDriveSize() failed", exc);
-                LoggerHelper.LogException(iex);
+                LoggerHelper.LogException(new Exception("GetDriveSize() failed", exc));
             }
             return retVal;
         }

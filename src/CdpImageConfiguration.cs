@@ -160,7 +160,7 @@ namespace TalviVel.Cdp.Service
                 {
                     // Day-of-week gap wrapped into 0..6, e.g. Friday(5) seen on Monday(1) gives 4,
                     // Monday seen on Friday gives -4 + 7 = 3.
-                    diffDays = ((Int32)Enum.Parse(typeof(DayOfWeek), rebaseline.DayOfWeek.ToString())) - ((Int32)Enum.Parse(typeof(DayOfWeek), DateTime.Now.DayOfWeek.ToString()));
+                    diffDays = (Int32)rebaseline.DayOfWeek - (Int32)DateTime.Now.DayOfWeek;
                     if (diffDays < 0)
                         diffDays += 7;
                 }

@@ -33,8 +33,7 @@ namespace TalviVel.Cdp.Service
             Assembly assembly = Assembly.GetExecutingAssembly();
             // The full resource name is prefixed with "TalviVel.Cdp.Service.Resources.". The
             // result is null if no such resource exists.
-            Stream stream = assembly.GetManifestResourceStream("TalviVel.Cdp.Service." + "Resources." + resourceName);
-            return stream;
+            return assembly.GetManifestResourceStream("TalviVel.Cdp.Service." + "Resources." + resourceName);
         }       
        
         internal static void ReportCdpCondition(CdpCondition condition, string errorMessage)

@@ -340,8 +340,7 @@ namespace TalviVel.Cdp.Service
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
                 if (OperationSuccesfull(result))
                 {
-                    Int32 countValue = count;
-                    result = NativeMethods.SbsImageSetMaximumArchivedCount(appHandle, imageSet, countValue);
+                    result = NativeMethods.SbsImageSetMaximumArchivedCount(appHandle, imageSet, count);
                 }
                 resultValue.StatusValue = result;
                 resultValue.StatusMessage = GetStatusMessage(result);
@@ -404,8 +403,7 @@ namespace TalviVel.Cdp.Service
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
                 if (OperationSuccesfull(result))
                 {
-                    Int32 secondsValue = seconds;
-                    result = NativeMethods.SbsImageSetMaximumArchivedTime(appHandle, imageSet, secondsValue);
+                    result = NativeMethods.SbsImageSetMaximumArchivedTime(appHandle, imageSet, seconds);
                 }
                 resultValue.StatusValue = result;
                 resultValue.StatusMessage = GetStatusMessage(result);
@@ -1025,8 +1023,7 @@ namespace TalviVel.Cdp.Service
                     // means no progress callback is passed.
                     SYSTEMTIME startTime = new SYSTEMTIME();
                     startTime.FromDateTime(DateTime.Now);
-                    IntPtr func = IntPtr.Zero;
-                    result = NativeMethods.SbsImageCreate(appHandle, imageSet, startTime, func);
+                    result = NativeMethods.SbsImageCreate(appHandle, imageSet, startTime, IntPtr.Zero);
                 }
                 resultValue.StatusValue = result;
                 resultValue.StatusMessage = GetStatusMessage(result);

@@ -745,7 +745,7 @@ namespace TalviVel.Cdp.Service
 
             foreach (ImageDrive drive in configuration.ProtectedDrives)
             {
-                freeSpace = (long)0;
+                freeSpace = 0;
 
                 ApiOperationResult result = _imageManagerApi.GetPoolFreeSpace("CDP_SCHEMA_1-V1.1", this.Name, drive.Drive, ref freeSpace);
                 if (!result.IsSuccess)

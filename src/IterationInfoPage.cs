@@ -40,7 +40,7 @@ namespace TalviVel.Cdp.Service
                 // Rounds up. For example, 7 items at 3 per page gives ceiling(2.33) = 3 pages. If
                 // ItemsPerPage is 0, the double division gives infinity or NaN before the int
                 // cast.
-                return (int)Math.Ceiling((double)this.TotalNumberItems / (double)this.ItemsPerPage);
+                return (int)Math.Ceiling((double)this.TotalNumberItems / this.ItemsPerPage);
             }
         }
 

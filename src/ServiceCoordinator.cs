@@ -145,8 +145,7 @@ namespace TalviVel.Cdp.Service
 							{
 								// Runs the worker method on this thread, not through
 								// BackgroundWorker, so it finishes before the increment below.
-								// EventArgs.Empty as DoWorkEventArgs is always null.
-								this.worker_Rebaseline( this, EventArgs.Empty as DoWorkEventArgs );
+								this.worker_Rebaseline( this, null );
 								this.m_delayedBaseline = false;
 								baselined = true;
 							} // if ()
@@ -166,7 +165,7 @@ namespace TalviVel.Cdp.Service
 								//
 								// Perform Rebaseline
 								//
-								this.worker_Rebaseline( this, EventArgs.Empty as DoWorkEventArgs );
+								this.worker_Rebaseline( this, null );
 							} // if ()
 
 							// Check if the time to do increment has arrived
@@ -189,7 +188,7 @@ namespace TalviVel.Cdp.Service
 							//
 							// Perform Increment
 							//
-							this.worker_GenerateIncrement( this, EventArgs.Empty as DoWorkEventArgs );
+							this.worker_GenerateIncrement( this, null );
 							// Resumes increments after the first one that passes the sanity check.
 							this.SuspendIncrementGeneration = false;
 						} // if()

@@ -113,8 +113,7 @@ namespace TalviVel.Cdp.Service
 			else
 			{
 				// If not today, then start with the next occurance
-				numberOfDays = (int)Enum.Parse(typeof(DayOfWeek), rebaselineTime.DayOfWeek.ToString()) 
-									- (int)Enum.Parse(typeof(DayOfWeek), DateTime.Now.DayOfWeek.ToString());
+				numberOfDays = (int)rebaselineTime.DayOfWeek - (int)DateTime.Now.DayOfWeek;
 				
 				if (numberOfDays < 0)
 				{
@@ -366,8 +365,7 @@ namespace TalviVel.Cdp.Service
 			{
 				if (e.Error != null)
 				{
-					Exception excn = new Exception("BackgroundWorker failed with an exception", e.Error);
-					LoggerHelper.LogException(excn);
+					LoggerHelper.LogException(new Exception("BackgroundWorker failed with an exception", e.Error));
 					opResult = OperationResult.Failed;
 				}
 				else if (e.Cancelled)

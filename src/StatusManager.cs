@@ -728,7 +728,9 @@ namespace TalviVel.Cdp.Service
             _serviceStatus.ResolutionActions.Add(CdpResolutionActionType.ContactSupport);
             _serviceStatus.ResolutionActions.Add(CdpResolutionActionType.ViewHelp);
 
-            OperationStatus opStatus = 
+            // The mount result carries the failure text from the reported entry. The service state
+            // is left as it was.
+            _serviceStatus.MountStatus = 
                 new OperationStatus
                 {
                     Description = _serviceStatus.StausDescription,
@@ -736,9 +738,6 @@ namespace TalviVel.Cdp.Service
                     OperationType = OperationType.Mount,
                     OperationResult = OperationResult.Failed
                 };
-            // The mount result carries the failure text from the reported entry. The service state
-            // is left as it was.
-            _serviceStatus.MountStatus = opStatus;
         }
         private void OnUnMountFailed()
         {
@@ -860,33 +859,29 @@ namespace TalviVel.Cdp.Service
         /// </summary>
         private void OnMountInProgress()
         {
-            var opStatus = 
+            _serviceStatus.MountStatus = 
                 new OperationStatus
                     {
                         OperationType = OperationType.Mount,
                         OperationResult = OperationResult.InProgress
                     };
-            _serviceStatus.MountStatus = opStatus;
         }
         private void OnUnMountInProgress()
         {
-            var opStatus = 
+            _serviceStatus.MountStatus = 
                 new OperationStatus
                     {
                         OperationType = OperationType.UnMount,
                         OperationResult = OperationResult.InProgress
                     };
-            _serviceStatus.MountStatus = opStatus;
         }
         private void OnUnMountCaneled()
         {
-            var opStatus = new OperationStatus { OperationType = OperationType.UnMount, OperationResult = OperationResult.Canceled };
-            _serviceStatus.MountStatus = opStatus;
+            _serviceStatus.MountStatus = new OperationStatus { OperationType = OperationType.UnMount, OperationResult = OperationResult.Canceled };
         }
         private void OnMountCanceled()
         {
-            var opStatus = new OperationStatus { OperationType = OperationType.Mount, OperationResult = OperationResult.Canceled };
-            _serviceStatus.MountStatus = opStatus;
+            _serviceStatus.MountStatus = new OperationStatus { OperationType = OperationType.Mount, OperationResult = OperationResult.Canceled };
         }
         private void OnUnMountCompleted()
         {
