@@ -556,10 +556,10 @@ namespace TalviVel.Cdp.Service
         }
 
         /// <summary>
-        /// Method to InitServiceCordinator
+        /// Method to InitServiceCoordinator
         /// </summary>
         /// <returns>boolean</returns>
-        private bool InitServiceCordinator()
+        private bool InitServiceCoordinator()
         {
             LoggerHelper.LogMessage("Init Service Cordinator...");
 
@@ -815,7 +815,7 @@ namespace TalviVel.Cdp.Service
         }
 
         // returns true if the service is in suspended state, else returns false;
-        private bool IsServiceStateSuspened()
+        private bool IsServiceStateSuspended()
         {
             return StatusManager.Instance.Status.CdpServiceState == CdpServiceState.Suspended;
         }

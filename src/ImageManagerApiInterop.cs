@@ -104,7 +104,7 @@ namespace TalviVel.Cdp.Service
                 // Every method opens the manager per call and closes it in finally, so no handle
                 // outlives a single operation.
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     LogMessage(
                         string.Format(
@@ -143,7 +143,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageRename(appHandle, imageSet, newImageSetName);
                 }
@@ -170,7 +170,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageDisableSet(appHandle, imageSet);
                 }
@@ -198,7 +198,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     // The flag is read even when the call fails. Only a value of exactly 1 counts
                     // as disabled, so 0 and any other value report enabled.
@@ -228,7 +228,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageDeleteImageSet(appHandle, imageSet);
                 }
@@ -257,7 +257,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     // A 100-character buffer is passed together with its capacity; the text returned
                     // is what the native call wrote, up to its NUL.
@@ -265,7 +265,7 @@ namespace TalviVel.Cdp.Service
                     int driveCharListSize = driveCharList.Capacity;
 
                     result = NativeMethods.SbsImageGetEnabledDrives(appHandle, imageSet, ref driveCharListSize, driveCharList);
-                    if (OperationSuccesfull(result))
+                    if (OperationSuccessful(result))
                     {
                         driveLetters = driveCharList.ToString();
                     }
@@ -297,7 +297,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     StringBuilder driveNameList = new StringBuilder(100);
                     int driveNameListSize = driveNameList.Capacity;
@@ -308,7 +308,7 @@ namespace TalviVel.Cdp.Service
 
                     result = NativeMethods.SbsImageGetDriveInfo(appHandle, imageSet, (Int32)imageNumber, driveName, ref driveNameListSize, driveNameList,
                                                                 ref mountPathListSize, mountPathList, ref startTime, ref endTime);
-                    if (OperationSuccesfull(result))
+                    if (OperationSuccessful(result))
                     {
                         driveNames = driveNameList.ToString();
                         mountPaths = mountPathList.ToString();
@@ -338,7 +338,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageSetMaximumArchivedCount(appHandle, imageSet, count);
                 }
@@ -368,12 +368,12 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     // This sentinel is only copied out when the call succeeds.
                     Int32 countValue = Int32.MinValue;
                     result = NativeMethods.SbsImageGetMaximumArchivedCount(appHandle, imageSet, ref countValue);
-                    if (OperationSuccesfull(result))
+                    if (OperationSuccessful(result))
                     {
                         count = countValue;
                     }
@@ -401,7 +401,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageSetMaximumArchivedTime(appHandle, imageSet, seconds);
                 }
@@ -430,11 +430,11 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     Int32 secondsValue = Int32.MinValue;
                     result = NativeMethods.SbsImageGetMaximumArchivedTime(appHandle, imageSet, ref secondsValue);
-                    if (OperationSuccesfull(result))
+                    if (OperationSuccessful(result))
                     {
                         seconds = secondsValue;
                     }
@@ -467,7 +467,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     StringBuilder imageSetName = new StringBuilder(100);
                     int imageSetNameSize = imageSetName.Capacity;
@@ -478,7 +478,7 @@ namespace TalviVel.Cdp.Service
                     result = NativeMethods.SbsImageBeginIteration(appHandle, true, ref imageSetNameSize, imageSetName, ref imageNumber,
                                                                   ref iteratorHandle);
 
-                    if (OperationSuccesfull(result))
+                    if (OperationSuccessful(result))
                     {
                         info = BuildIncrementInfo(appHandle, imageSetName.ToString(), imageNumber);
                         // If the newest image is disabled, later iterations are walked until an
@@ -496,7 +496,7 @@ namespace TalviVel.Cdp.Service
                             // The loop stops on the first enabled entry or on the first
                             // non-success status from NextIteration. A status from the end of the
                             // sequence therefore counts as normal termination.
-                            while (info.Disabled && OperationSuccesfull(result))
+                            while (info.Disabled && OperationSuccessful(result))
                             {
                                 info = BuildIncrementInfo(appHandle, imageSetName.ToString(), imageNumber);
 
@@ -541,7 +541,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     StringBuilder imageSetName = new StringBuilder(100);
                     int imageSetNameSize = imageSetName.Capacity;
@@ -552,14 +552,14 @@ namespace TalviVel.Cdp.Service
 
                     // An empty list is returned when BeginIteration fails. The status then carries
                     // that failure, because EndIteration is never called.
-                    if (OperationSuccesfull(result))
+                    if (OperationSuccessful(result))
                     {
                         list.Add(BuildIncrementInfo(appHandle, imageSetName.ToString(), imageNumber));
 
                         result = NativeMethods.SbsImageNextIteration(appHandle, false, ref iteratorHandle, ref imageSetNameSize, imageSetName, ref imageNumber);
                         // Iteration ends at the first non-success status, which is expected at the
                         // end of the sequence. That status is then overwritten by EndIteration's.
-                        while (OperationSuccesfull(result))
+                        while (OperationSuccessful(result))
                         {
                             list.Add(BuildIncrementInfo(appHandle, imageSetName.ToString(), imageNumber));
                             result = NativeMethods.SbsImageNextIteration(appHandle, false, ref iteratorHandle, ref imageSetNameSize, imageSetName, ref imageNumber);
@@ -684,7 +684,7 @@ namespace TalviVel.Cdp.Service
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
                 // When opening fails, the status is not copied, so the default STATUS_UNSUCCESSFUL
                 // with "Unknown Error" is returned instead of the open failure code.
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageGetPoolFreeSpace(appHandle, imageSet, devPath, ref poolFreeSpaceValue);
                     resultValue.StatusValue = result;
@@ -760,7 +760,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageIsSetExisted(appHandle, imageSetNameToSearch, ref imageSetExist);
                     foundImageSet = (imageSetExist == 1);
@@ -824,7 +824,7 @@ namespace TalviVel.Cdp.Service
             {
                 ulong driveSize = 0;
                 result = NativeMethods.SbsImageGetSizeOfDeviceInSet(appHandle, imageSetName, driveArray[i], ref driveSize);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     // The unsigned size is cast without a check, so values above Int64.MaxValue
                     // wrap to negative.
@@ -832,7 +832,7 @@ namespace TalviVel.Cdp.Service
                 }
                 ulong poolFreeSpace = 0;
                 result = NativeMethods.SbsImageGetPoolFreeSpace(appHandle, imageSetName, driveArray[i], ref poolFreeSpace);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     info.RemainingPoolSizeList.Add(driveArray[i], (long)poolFreeSpace);
                 }
@@ -853,10 +853,10 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref applicationHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageSetFrequency(applicationHandle, imageSet, frequency);
-                    OperationSuccesfull(result);
+                    OperationSuccessful(result);
                 }
 
             }
@@ -885,10 +885,10 @@ namespace TalviVel.Cdp.Service
             {
 
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageGetFrequency(appHandle, imageSet, ref freq);
-                    if (OperationSuccesfull(result))
+                    if (OperationSuccessful(result))
                     {
                         frequency = freq;
                     }
@@ -913,12 +913,12 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref applicationHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     // Auto-imaging is started per image set. The result is the raw service status,
                     // not a wrapped ApiOperationResult.
                     result = NativeMethods.SbsImageStartAutoImaging(applicationHandle, imageSet);
-                    OperationSuccesfull(result);
+                    OperationSuccessful(result);
                 }
             }
             catch
@@ -940,10 +940,10 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref applicationHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageStopAutoImaging(applicationHandle, imageSet);
-                    OperationSuccesfull(result);
+                    OperationSuccessful(result);
                 }
 
             }
@@ -966,7 +966,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref applicationHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     SYSTEMTIME start = new SYSTEMTIME();
                     start.FromDateTime(startTime);
@@ -992,7 +992,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref applicationHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageContains(applicationHandle, imageSet, imageNumber, fileName, returnStatus);
                 }
@@ -1017,7 +1017,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     // The image is stamped with the local current time. A zero callback pointer
                     // means no progress callback is passed.
@@ -1050,7 +1050,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     // condition and cause stay 0 if the open fails, because they are only written
                     // by the native call.
@@ -1099,7 +1099,7 @@ namespace TalviVel.Cdp.Service
             return result;
         }
 
-        private static bool OperationSuccesfull(uint result)
+        private static bool OperationSuccessful(uint result)
         {
             // All success checks go through this single severity test, so changing it changes how
             // every method in the class decides to continue.
@@ -1153,7 +1153,7 @@ namespace TalviVel.Cdp.Service
                         "Begin Restore Image.\n applicationName: '{0}'\nimageSet: '{1}'\nimageNumber: '{2}'\nsource: '{3}'\ntarget: '{4}'",
                         applicationName, imageSet, imageNumber, source, target));
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     result = NativeMethods.SbsImageRestore(appHandle, imageSet, imageNumber, source, target);
                 }
@@ -1185,7 +1185,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     // Logging happens only after a successful open, so failed opens leave no mount
                     // entry in the log.
@@ -1221,7 +1221,7 @@ namespace TalviVel.Cdp.Service
             try
             {
                 result = NativeMethods.SbsImageOpenManager(applicationName, ref appHandle);
-                if (OperationSuccesfull(result))
+                if (OperationSuccessful(result))
                 {
                     LogMessage(
                         string.Format("UnmountObject: \napplicationName: {0}\nimageSet: {1}\n imageNumber:{2}",

@@ -821,7 +821,7 @@ namespace TalviVel.Cdp.Service
         /// </summary>
         private bool DoesPoolExist()
         {
-            bool poolExits = false;
+            bool poolExists = false;
             CdpImageConfiguration config = CdpImageConfiguration.Load();
 
             foreach (ImageDrive drive in config.ProtectedDrives)
@@ -829,17 +829,17 @@ namespace TalviVel.Cdp.Service
                 string pool = string.Format("{0}{1}\\VOL_{2}.pool", config.BackupDrive, this.Name, drive.Drive.Substring(0, 1));
                 if (File.Exists(pool))
                 {
-                    poolExits = true;
+                    poolExists = true;
                 }
                 else
                 {
-                    poolExits = false;
+                    poolExists = false;
                     LoggerHelper.LogMessage(string.Format("Pool does not exists at {0} for ImageSet {1}", pool, this.Name));
                     break;
                 }
             }
 
-            return poolExits;
+            return poolExists;
         }
 
         #endregion

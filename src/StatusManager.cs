@@ -176,7 +176,7 @@ namespace TalviVel.Cdp.Service
                     this.OnIncrementSuspended();
                     break;
                 case CdpCondition.Initializing:
-                    this.OnIntializing();
+                    this.OnInitializing();
                     break;
                 case CdpCondition.InvalidConfiguration:
                     this.OnInvalidConfiguration();
@@ -188,7 +188,7 @@ namespace TalviVel.Cdp.Service
                     this.OnMountCanceled();
                     break;
                 case CdpCondition.UnMountCanceled:
-                    this.OnUnMountCaneled();
+                    this.OnUnMountCanceled();
                     break;
                 case CdpCondition.MountInProgress:
                     this.OnMountInProgress();
@@ -332,7 +332,7 @@ namespace TalviVel.Cdp.Service
         /// Several startup conditions share this outcome: the service is Stopped, the health is
         /// Good and only help is offered.
         /// </summary>
-        private void OnIntializing()
+        private void OnInitializing()
         {
             _serviceStatus.CdpServiceState = CdpServiceState.Stopped;
             _serviceStatus.CdpServiceStatusType = CdpServiceStatusType.Good;
@@ -875,7 +875,7 @@ namespace TalviVel.Cdp.Service
                         OperationResult = OperationResult.InProgress
                     };
         }
-        private void OnUnMountCaneled()
+        private void OnUnMountCanceled()
         {
             _serviceStatus.MountStatus = new OperationStatus { OperationType = OperationType.UnMount, OperationResult = OperationResult.Canceled };
         }
